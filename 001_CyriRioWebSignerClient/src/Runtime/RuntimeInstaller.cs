@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http.Headers;
+
+namespace CyriRio.WebSigner.Client.Runtime
+{
+    internal class RuntimeInstaller
+    {
+        ///<exception cref="WebException">Web download exception.</exception>
+        public void Install(Uri serverDownloadInstallerUri)
+        {
+            FileInfo installerFile = DownloadFile(serverDownloadInstallerUri);
+            RunInstaller(installerFile);
+        }
+
+        private void RunInstaller(FileInfo installerFile)
+        {
+            switch (OSPlatformExtension.GetCurrentOSPlatform())
+            {
+                case OSPlatform.Windows:
+                    Process.Start(installerFile.FullName);
+                    break;
+
+                case OSPlatform.Linux:
+                    Process.Start("xdg-open", installerFile.FullName);
+                    break;
+
+                case OSPlatform.OSX:
+                    Process.Start("open", installerFile.FullName);
+                    break;
+            }
+        }
+
+        ///<exception cref="WebException">Web download exception.</exception>
+        private FileInfo DownloadFile(Uri serverDownloadFileUri)
+        {
+            DirectoryInfo userDir = new DirectoryInfo(
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")
+            );
+            if (!userDir.Exists)
+            {
+                userDir.Create();
+            }
+            FileInfo tmpFile = new FileInfo(
+                Path.Combine(userDir.FullName, "~installer.tmp")
+            );
+            using (WebClient client = ModuleLoader.DownloadFile(serverDownloadFileUri, tmpFile))
+            {
+                // rename to original file name
+                string contentDisposition = client.ResponseHeaders.Get("Content-Disposition");
+                if (!string.IsNullOrWhiteSpace(contentDisposition))
+                {
+                    ContentDispositionHeaderValue headerValue = ContentDispositionHeaderValue.Parse(contentDisposition);
+                    if (!string.IsNullOrWhiteSpace(headerValue.FileName))
+                    {
+                        FileInfo targetFile = new FileInfo(Path.Combine(userDir.FullName, headerValue.FileName));
+                        if (targetFile.Exists)
+                        {
+                            targetFile.Delete();
+                        }
+                        tmpFile.MoveTo(targetFile.FullName);
+                        targetFile.Refresh();
+                        return targetFile;
+                    }
+                }
+            }
+            return tmpFile;
+        }
+    }
+}

@@ -1,0 +1,234 @@
+namespace Configuration
+{
+    using System;
+    using System.Runtime.Serialization;
+    
+    /// <summary>
+    /// Settings singleton persisted through Platform.SecureStore; every property setter writes the
+    /// whole object back when its value changes.
+    /// </summary>
+    [DataContract]
+    internal class ClientSettings
+    {
+        
+        /// <summary>
+        /// Guards all setters and Load, so a change and its save happen as one step across threads.
+        /// </summary>
+        private static readonly object syncRoot;
+        
+        /// <summary>
+        /// Filled by Load through a ref argument; while true, setters change memory only and
+        /// nothing is written back.
+        /// </summary>
+        private static bool saveDisabled;
+        
+        private System.Nullable<System.DateTime> lastPkcs11LibrariesAutoScan;
+        
+        private object pkcs11Libraries;
+        
+        private object folders;
+        
+        private object pfxFiles;
+        
+        private object pemFiles;
+        
+        /// <summary>
+        /// Built once in the static constructor, so the first touch of the type reads the settings
+        /// file.
+        /// </summary>
+        private static readonly ClientSettings instance;
+        
+        public static ClientSettings GetInstance()
+        {
+            return instance;
+        }
+        
+        [DataMember(Name="LastPkcs11LibrariesAutoScan")]
+        public System.Nullable<System.DateTime> LastPkcs11LibrariesAutoScan
+        {
+            get
+            {
+                return this.lastPkcs11LibrariesAutoScan;
+            }
+            set
+            {
+                lock (syncRoot)
+                {
+                    // Nullable comparison: null against null counts as equal, so assigning null
+                    // twice saves only once.
+                    if (this.lastPkcs11LibrariesAutoScan != value)
+                    {
+                        this.lastPkcs11LibrariesAutoScan = value;
+                        if (saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        [DataMember(Name="Pkcs11Libraries")]
+        public string[] Pkcs11Libraries
+        {
+            get
+            {
+                return ((string[])(this.pkcs11Libraries));
+            }
+            set
+            {
+                lock (syncRoot)
+                {
+                    // Reference comparison: a new array with the same contents still triggers a
+                    // save, while changing an element in place never does.
+                    if (this.pkcs11Libraries != value)
+                    {
+                        this.pkcs11Libraries = value;
+                        if (saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        [DataMember(Name="Folders")]
+        public string[] Folders
+        {
+            get
+            {
+                return ((string[])(this.folders));
+            }
+            set
+            {
+                lock (syncRoot)
+                {
+                    if (this.folders != value)
+                    {
+                        this.folders = value;
+                        if (saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        [DataMember(Name="PfxFiles")]
+        public Certificates2.PfxFile[] PfxFiles
+        {
+            get
+            {
+                return ((Certificates2.PfxFile[])(this.pfxFiles));
+            }
+            set
+            {
+                lock (syncRoot)
+                {
+                    if (this.pfxFiles != value)
+                    {
+                        this.pfxFiles = value;
+                        if (saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        [DataMember(Name="PemFiles")]
+        public string[] PemFiles
+        {
+            get
+            {
+                return ((string[])(this.pemFiles));
+            }
+            set
+            {
+                lock (syncRoot)
+                {
+                    if (this.pemFiles != value)
+                    {
+                        this.pemFiles = value;
+                        if (saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Writes the whole object, not just the changed property, so each setter rewrites every
+        /// setting.
+        /// </summary>
+        private void Save()
+        {
+            Platform.SecureStore.ayk<ClientSettings>(ClientSettings.GetSettingsPathObject(), this);
+        }
+        
+        private static ClientSettings Load()
+        {
+            ClientSettings result;
+            lock (ClientSettings.syncRoot)
+            {
+                // A null result, whatever the cause, falls back to empty defaults below, so
+                // callers never get a null instance.
+                ClientSettings settings = Platform.SecureStore.ayl<ClientSettings>(ClientSettings.GetSettingsPath(), ref ClientSettings.saveDisabled);
+                if (settings == null)
+                {
+                    settings = new ClientSettings();
+                }
+                result = settings;
+            }
+            return result;
+        }
+        
+        private static string GetSettingsPath()
+        {
+            return ExceptionMessages.cpf(KeyBuilder.cml(ClientSettings.GetAppDataFolder(), KeyBuilder.clt), Bootstrap2.ResourceStrings.cis(2206), ExceptionMessages.cpe);
+        }
+        
+        /// <summary>
+        /// Arrays start empty rather than null so getters on a fresh instance can be enumerated
+        /// directly.
+        /// </summary>
+        public ClientSettings()
+        {
+            this.pkcs11Libraries = new string[0];
+            this.folders = new string[0];
+            this.pfxFiles = new Certificates2.PfxFile[0];
+            this.pemFiles = new string[0];
+        }
+        
+        /// <summary>
+        /// syncRoot and saveDisabled must be set before CreateInstance, because Load locks on
+        /// syncRoot and passes saveDisabled by ref.
+        /// </summary>
+        static ClientSettings()
+        {
+            ClientSettings.syncRoot = new object();
+            ClientSettings.saveDisabled = false;
+            ClientSettings.instance = ((ClientSettings)(ClientSettings.CreateInstance()));
+        }
+        
+        internal static object GetSettingsPathObject()
+        {
+            return ClientSettings.GetSettingsPath();
+        }
+        
+        internal static object GetAppDataFolder()
+        {
+            return Platform.SecureStore.aym();
+        }
+        
+        internal static object CreateInstance()
+        {
+            return ClientSettings.Load();
+        }
+    }
+}

@@ -1,0 +1,251 @@
+namespace Server
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Runtime.Serialization;
+    
+    [DataContract]
+    internal partial class ServerConfig
+    {
+        
+        private static readonly object syncRoot;
+        
+        private static bool saveDisabled;
+        
+        private object lastSelectedCertificateThumbprint;
+        
+        private string serverUrl;
+        
+        private string logoBase64;
+        
+        private string xamlBase64;
+
+        /// <summary>
+        /// Returns an unsaved config with an empty ServerUrl when the check on the root URI passes;
+        /// Save skips writing for it.
+        /// </summary>
+        public static ServerConfig Load(object serverAppRootUri)
+        {
+            if (UriValidator.cpi(((System.Uri)(serverAppRootUri)), null, UriValidator.cpg))
+            {
+                return new ServerConfig(string.Empty);
+            }
+            // The root URI is reduced to a key string that names the per-server file and matches
+            // ServerUrl in the shared file.
+            string url = KeyBuilder.cml(ExceptionMessages.cpf(KeyBuilder.cml(serverAppRootUri, KeyBuilder.cmj), KeyBuilder.cml(serverAppRootUri, KeyBuilder.cmk), ExceptionMessages.cpd), KeyBuilder.cls);
+            ServerConfig result;
+            lock (ServerConfig.syncRoot)
+            {
+                result = ServerConfig.LoadOrCreate(url);
+            }
+            return result;
+        }
+        
+        /// <summary>
+        /// Private so instances come only from Load, LoadOrCreate or deserialization.
+        /// </summary>
+        private ServerConfig(string serverUrl)
+        {
+            this.ServerUrl = serverUrl;
+        }
+        
+        [DataMember(Name="ServerUrl")]
+        public string ServerUrl
+        {
+            get
+            {
+                return this.serverUrl;
+            }
+            private set
+            {
+                this.serverUrl = value;
+            }
+        }
+        
+        [DataMember(Name="LastSelectedCertificateThumbprint")]
+        public string LastSelectedCertificateThumbprint
+        {
+            get
+            {
+                return ((string)(this.lastSelectedCertificateThumbprint));
+            }
+            set
+            {
+                lock (ServerConfig.syncRoot)
+                {
+                    // Setter runs only when the fx.cmo check passes, so repeating the same value
+                    // does not save again.
+                    if (fx.cmo(((string)(this.lastSelectedCertificateThumbprint)), value, fx.cmn))
+                    {
+                        this.lastSelectedCertificateThumbprint = value;
+                        if (ServerConfig.saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Not a data member: the bytes are kept as LogoBase64, and each get decodes a fresh array.
+        /// </summary>
+        public byte[] Logo
+        {
+            get
+            {
+                if (this.LogoBase64 != null)
+                {
+                    return ObjectIdParser.crh(this.LogoBase64, ObjectIdParser.cre);
+                }
+                return null;
+            }
+            set
+            {
+                lock (ServerConfig.syncRoot)
+                {
+                    // Encoded before comparing, so the check is made against the stored string and
+                    // not the byte array.
+                    string encoded = value == null ? null : hn.crd(value, hn.crc);
+                    if (fx.cmo(encoded, this.LogoBase64, fx.cmn))
+                    {
+                        this.LogoBase64 = encoded;
+                        if (ServerConfig.saveDisabled == false)
+                        {
+                            this.Save();
+                        }
+                    }
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Private but a data member, so it is serialized though callers reach it only through
+        /// Logo.
+        /// </summary>
+        [DataMember(Name="LogoBase64")]
+        private string LogoBase64
+        {
+            get
+            {
+                return this.logoBase64;
+            }
+            set
+            {
+                this.logoBase64 = value;
+            }
+        }
+        
+        [DataMember(Name="XamlBase64")]
+        private string XamlBase64
+        {
+            get
+            {
+                return this.xamlBase64;
+            }
+            set
+            {
+                this.xamlBase64 = value;
+            }
+        }
+        
+        private void Save()
+        {
+            // Skips the write when the StringValidator check on ServerUrl fails, as it does for
+            // the empty-URL config from Load.
+            if (StringValidator.cpm(this.ServerUrl, StringValidator.cpj) == false)
+            {
+                Platform.SecureStore.ayk<ServerConfig>(ServerConfig.GetConfigFileName(this.ServerUrl), this);
+            }
+        }
+        
+        /// <summary>
+        /// Reads the per-server file first; if it is missing, migrates the matching entry from the
+        /// shared legacy file.
+        /// </summary>
+        private static ServerConfig LoadOrCreate(object serverUrl)
+        {
+            string url = (string)serverUrl;
+            string path = ((string)(ServerConfig.GetConfigFileName(url)));
+            ServerConfig config = Platform.SecureStore.ayl<ServerConfig>(path, ref ServerConfig.saveDisabled);
+            if (config != null)
+            {
+                return config;
+            }
+            // The legacy file path is built from the per-server file's location, not from the
+            // app-data folder directly.
+            string legacyPath = ExceptionMessages.cpf(KeyBuilder.cml(it.cud(it.cud(new FileInfo(path), it.cua), it.cub), KeyBuilder.clt), ((string)(ServerConfig.GetResourceString(2268))), ExceptionMessages.cpe);
+            ServerConfig[] legacyConfigs = Platform.SecureStore.ayl<ServerConfig[]>(legacyPath, ref ServerConfig.saveDisabled);
+            if (legacyConfigs == null)
+            {
+                config = null;
+            }
+            else
+            {
+                // Only the first entry whose ServerUrl passes the fx.cmo check is migrated; any
+                // other matches stay in the shared file.
+                config = legacyConfigs.FirstOrDefault(candidate => fx.cmo(candidate.ServerUrl, url, fx.cmm));
+            }
+            if (config == null)
+            {
+                // Nothing to migrate: a new config is returned without saving, so no file is
+                // created until a setter saves it.
+                config = new ServerConfig(url);
+                return config;
+            }
+            // The per-server file is written before the legacy file is touched, so an interruption
+            // leaves the entry in at least one place.
+            Platform.SecureStore.ayk<ServerConfig>(path, config);
+            List<ServerConfig> remaining = legacyConfigs.ToList();
+            // Remove uses reference equality, which holds because config was taken from this same
+            // array.
+            if (remaining.Remove(config))
+            {
+                if (remaining.Count == 0)
+                {
+                    // Once the last entry has moved out, the legacy file is passed to
+                    // ErrorReporter.coi instead of being rewritten empty.
+                    ErrorReporter.coi(legacyPath, ErrorReporter.coh);
+                }
+                else
+                {
+                    Platform.SecureStore.ayk<ServerConfig[]>(legacyPath, ((ServerConfig[])(ServerConfig.ToArrayObject(remaining))));
+                }
+            }
+            return config;
+        }
+        
+        private static string GetConfigFilePath(object serverUrl)
+        {
+            return ExceptionMessages.cpf(KeyBuilder.cml(Platform.SecureStore.aym(), KeyBuilder.clt), ExceptionMessages.cpf(((string)(ServerConfig.GetUrlObject(serverUrl))), ((string)(ServerConfig.GetResourceString(2298))), ExceptionMessages.cpd), ExceptionMessages.cpe);
+        }
+        
+        static ServerConfig()
+        {
+            ServerConfig.syncRoot = new object();
+            ServerConfig.saveDisabled = false;
+        }
+
+        internal static object GetConfigFileName(object serverUrl)
+        {
+            return ServerConfig.GetConfigFilePath(serverUrl);
+        }
+
+        internal static object GetResourceString(int id)
+        {
+            return Bootstrap2.ResourceStrings.cis(id);
+        }
+
+        internal static object ToArrayObject(object list)
+        {
+            return ((System.Collections.Generic.List<ServerConfig>)list).ToArray();
+        }
+
+        internal static object GetUrlObject(object serverUrl)
+        {
+            return ServerConfig.axs(serverUrl);
+        }
+    }
+}
