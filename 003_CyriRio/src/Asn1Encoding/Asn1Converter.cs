@@ -96,17 +96,17 @@ namespace Asn1Encoding
 
             // Only the tag is checked; the content length is not, so more than four content bytes
             // shift earlier bytes out of the int.
-            if (a.Tag() != 0x02)
+            if (a.Tag != 0x02)
             {
                 throw new FormatException(LookupString(5206));
             }
 
             var i = 0;
-            for (var j = 0; j < a.Content().Length; j++)
+            for (var j = 0; j < a.Content.Length; j++)
             {
                 // Bytes are read big-endian and unsigned, so content 0x01 0x00 gives 256 and a
                 // leading 0xFF is not treated as negative.
-                i = (i << 8) + a.Content()[j];
+                i = (i << 8) + a.Content[j];
             }
 
             return i;
@@ -117,7 +117,7 @@ namespace Asn1Encoding
             if (data == null)
                 throw new ArgumentNullException(LookupString(5194));
 
-            var s = ((TlvNode)data).Content();
+            var s = ((TlvNode)data).Content;
             var oid = new StringBuilder();
 
             // The first content byte packs the first two arcs as first * 40 + second; 0x2A (42)
@@ -158,7 +158,7 @@ namespace Asn1Encoding
             if (data == null)
                 throw new ArgumentNullException(LookupString(5274));
 
-            var raw = Encoding.ASCII.GetString(((TlvNode)data).Content());
+            var raw = Encoding.ASCII.GetString(((TlvNode)data).Content);
             string format = null;
 
             switch (raw.Length)

@@ -39,7 +39,7 @@ namespace Certificates
                 var candidate = new KeyStoreCertificate(keyFile.FullName);
                 // A key that needs no password is accepted only when it actually decodes to an RSA
                 // key here.
-                if (candidate.HasEncryptedKeyMarker() && (candidate.PrivateKeyPasswordRequired || candidate.__n520798aada5c42ccf72a87d8(null) != null))
+                if (candidate.HasEncryptedKeyMarker() && (candidate.PrivateKeyPasswordRequired || candidate.GetPrivateKey(null) != null))
                     return candidate;
             }
             catch {
@@ -61,7 +61,7 @@ namespace Certificates
                 try
                 {
                     var candidate = new KeyStoreCertificate(certificateFile.FullName, keyFile.FullName);
-                    if (candidate.HasEncryptedKeyMarker() && (candidate.PrivateKeyPasswordRequired || candidate.__n520798aada5c42ccf72a87d8(null) != null))
+                    if (candidate.HasEncryptedKeyMarker() && (candidate.PrivateKeyPasswordRequired || candidate.GetPrivateKey(null) != null))
                         return candidate;
                 }
                 catch { }
@@ -121,7 +121,7 @@ namespace Certificates
         /// Returns null when no known key section is present. The first branch needs no password;
         /// the third needs one only when PrivateKeyPasswordRequired holds.
         /// </summary>
-        public RSA __n520798aada5c42ccf72a87d8(string Password = null)
+        public RSA GetPrivateKey(string Password = null)
         {
             // Checked before the branches so an encrypted key never reaches decryption with a null
             // or empty password.
@@ -225,36 +225,36 @@ namespace Certificates
         {
             var sequence = new TlvNode(keyBlob);
 
-            if (sequence.Tag() != 48) throw new CryptographicException(ResourceStrings.cis(8016));
+            if (sequence.Tag != 48) throw new CryptographicException(ResourceStrings.cis(8016));
 
-            if (sequence.GetChild(0).Tag() != 2) throw new CryptographicException(ResourceStrings.cis(8072));
+            if (sequence.GetChild(0).Tag != 2) throw new CryptographicException(ResourceStrings.cis(8072));
 
             // Index 8 is read below, so fewer than nine children would fail there instead of with
             // this message.
-            if (sequence.ChildCount() < 9) throw new CryptographicException(ResourceStrings.cis(8106));
+            if (sequence.ChildCount < 9) throw new CryptographicException(ResourceStrings.cis(8106));
 
             var rsaParameters = new RSAParameters();
 
             // The encoded integer carries a leading zero byte when its top bit is set; dropping it
             // gives the unsigned 256-byte modulus instead of 257 bytes.
-            rsaParameters.Modulus = TrimLeadingZero(sequence.GetChild(1).Content());
+            rsaParameters.Modulus = TrimLeadingZero(sequence.GetChild(1).Content);
 
             var modulusSize = rsaParameters.Modulus.Length;
             // For a 2048-bit key the modulus is 256 bytes after trimming, so D is sized to 256 and
             // the five half-size fields to 128.
             var halfModulusSize = modulusSize >> 1;
 
-            rsaParameters.D = PadTo(sequence.GetChild(3).Content(), modulusSize);
+            rsaParameters.D = PadTo(sequence.GetChild(3).Content, modulusSize);
 
-            rsaParameters.DP = PadTo(sequence.GetChild(6).Content(), halfModulusSize);
-            rsaParameters.DQ = PadTo(sequence.GetChild(7).Content(), halfModulusSize);
+            rsaParameters.DP = PadTo(sequence.GetChild(6).Content, halfModulusSize);
+            rsaParameters.DQ = PadTo(sequence.GetChild(7).Content, halfModulusSize);
 
-            rsaParameters.Exponent = TrimLeadingZero(sequence.GetChild(2).Content());
+            rsaParameters.Exponent = TrimLeadingZero(sequence.GetChild(2).Content);
 
-            rsaParameters.InverseQ = PadTo(sequence.GetChild(8).Content(), halfModulusSize);
+            rsaParameters.InverseQ = PadTo(sequence.GetChild(8).Content, halfModulusSize);
 
-            rsaParameters.P = PadTo(sequence.GetChild(4).Content(), halfModulusSize);
-            rsaParameters.Q = PadTo(sequence.GetChild(5).Content(), halfModulusSize);
+            rsaParameters.P = PadTo(sequence.GetChild(4).Content, halfModulusSize);
+            rsaParameters.Q = PadTo(sequence.GetChild(5).Content, halfModulusSize);
             return rsaParameters;
         }
 

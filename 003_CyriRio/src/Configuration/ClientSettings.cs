@@ -4,7 +4,7 @@ namespace Configuration
     using System.Runtime.Serialization;
     
     /// <summary>
-    /// Settings singleton persisted through Platform.SecureStore; every property setter writes the
+    /// Settings singleton persisted through SettingsStore; every property setter writes the
     /// whole object back when its value changes.
     /// </summary>
     [DataContract]
@@ -168,7 +168,7 @@ namespace Configuration
         /// </summary>
         private void Save()
         {
-            Platform.SecureStore.ayk<ClientSettings>(ClientSettings.GetSettingsPathObject(), this);
+            CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ClientSettings>((string)ClientSettings.GetSettingsPathObject(), this);
         }
         
         private static ClientSettings Load()
@@ -178,7 +178,7 @@ namespace Configuration
             {
                 // A null result, whatever the cause, falls back to empty defaults below, so
                 // callers never get a null instance.
-                ClientSettings settings = Platform.SecureStore.ayl<ClientSettings>(ClientSettings.GetSettingsPath(), ref ClientSettings.saveDisabled);
+                ClientSettings settings = CyriRio.WebSigner.Client.Settings.SettingsStore.ReadSettingsFile<ClientSettings>(ClientSettings.GetSettingsPath(), ref ClientSettings.saveDisabled);
                 if (settings == null)
                 {
                     settings = new ClientSettings();
@@ -223,7 +223,7 @@ namespace Configuration
         
         internal static object GetAppDataFolder()
         {
-            return Platform.SecureStore.aym();
+            return CyriRio.WebSigner.Client.Settings.SettingsStore.EnsureSettingsDirectory();
         }
         
         internal static object CreateInstance()

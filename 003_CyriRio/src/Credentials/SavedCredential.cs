@@ -3,7 +3,7 @@ namespace Credentials
     using System;
     using System.Linq;
     using System.Runtime.Serialization;
-    using Platform;
+    using CyriRio.WebSigner.Client.Settings;
 
     /// <summary>
     /// One saved sign-in per server address, stored together as a single array under one key.
@@ -28,11 +28,11 @@ namespace Credentials
             bool found = false;
             // A missing or unreadable store gives null, which is treated as an empty list so the
             // first save still writes.
-            var data = SecureStore.ayl<SavedCredential[]>(GetStorageKey(), ref found) ?? new SavedCredential[0];
+            var data = SettingsStore.ReadSettingsFile<SavedCredential[]>(GetStorageKey(), ref found) ?? new SavedCredential[0];
             // Entries with a null address are dropped, and so is any entry for this address in any
             // letter case. This entry is appended last, so each address keeps at most one entry.
             data = data.Where(c => c.Address != null && !c.Address.Equals(this.Address, StringComparison.OrdinalIgnoreCase)).Concat(new[] { this }).ToArray();
-            SecureStore.ayk<SavedCredential[]>(GetStorageKey(), data);
+            SettingsStore.SaveSettingsFile<SavedCredential[]>(GetStorageKey(), data);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Credentials
         public static SavedCredential FindByAddress(string address)
         {
             bool found = false;
-            var data = SecureStore.ayl<SavedCredential[]>(GetStorageKey(), ref found);
+            var data = SettingsStore.ReadSettingsFile<SavedCredential[]>(GetStorageKey(), ref found);
             // Returns null when nothing is stored or no entry matches. Addresses match without
             // regard to case, the same rule the save uses.
             return data?.FirstOrDefault(c => c.Address != null && c.Address.Equals(address, StringComparison.OrdinalIgnoreCase));
@@ -65,7 +65,7 @@ namespace Credentials
         private static string GetStorageKey()
         {
             // Save and lookup both build the key here, so they read and write the same entry.
-            return ExceptionMessages.cpf(KeyBuilder.cml(SecureStore.aym(), KeyBuilder.clt), "WebSignerConfig.json", ExceptionMessages.cpe);
+            return ExceptionMessages.cpf(KeyBuilder.cml(SettingsStore.EnsureSettingsDirectory(), KeyBuilder.clt), "WebSignerConfig.json", ExceptionMessages.cpe);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Pkcs11Keys
         private readonly ulong _privateKeySlotId;
         private readonly byte[] _privateKeyObjectId;
 
-        public Pkcs11CertificateKey(Pkcs11LibraryLocator libraryLocator, Net.Pkcs11Interop.HighLevelAPI.Session session, Net.Pkcs11Interop.HighLevelAPI.ObjectHandle certificateObject, string tokenLabel)
+        public Pkcs11CertificateKey(Pkcs11LibraryLocator libraryLocator, Net.Pkcs11Interop.HighLevelAPI.ISession session, Net.Pkcs11Interop.HighLevelAPI.IObjectHandle certificateObject, string tokenLabel)
         {
             _stranger = libraryLocator;
             // Keeps the slot id rather than the session, because GetPrivateKey opens its own

@@ -10,9 +10,9 @@ namespace Pkcs11Signing
 {
     partial class Pkcs11RsaKey : RSA
     {
-        private readonly Pkcs11 _pkcs11;
-        private readonly Session _session;
-        private readonly ObjectHandle _privateKeyObject;
+        private readonly IPkcs11Library _pkcs11;
+        private readonly ISession _session;
+        private readonly IObjectHandle _privateKeyObject;
 
         /// <summary>
         /// Wraps a key that never leaves the token: only PKCS#1 v1.5 signing and on-device hashing
@@ -85,13 +85,13 @@ namespace Pkcs11Signing
         /// Matches only private key objects stored on the token with exactly this id. With several
         /// matches the first one found is used, and with none the result is null.
         /// </summary>
-        internal static ObjectHandle FindPrivateKeyHandle(Session session, byte[] privateKeyId)
+        internal static IObjectHandle FindPrivateKeyHandle(ISession session, byte[] privateKeyId)
         {
-            var objects = session.FindAllObjects(new System.Collections.Generic.List<ObjectAttribute>()
+            var objects = session.FindAllObjects(new System.Collections.Generic.List<IObjectAttribute>()
             {
-                new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
-                new ObjectAttribute(CKA.CKA_TOKEN, true),
-                new ObjectAttribute(CKA.CKA_ID, privateKeyId),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, privateKeyId),
             });
 
             return objects.FirstOrDefault();
@@ -103,12 +103,12 @@ namespace Pkcs11Signing
         /// </summary>
         private void Release()
         {
-            if (_session != null && !_session.Disposed)
+            if (_session != null)
             {
                 _session.Dispose();
             }
 
-            if (_pkcs11 != null && !_pkcs11.Disposed)
+            if (_pkcs11 != null)
             {
                 _pkcs11.Dispose();
             }
@@ -116,7 +116,7 @@ namespace Pkcs11Signing
 
         public override byte[] SignHash(byte[] hash, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding)
         {
-            Mechanism mechanism = null;
+            IMechanism mechanism = null;
 
             try
             {
@@ -135,7 +135,7 @@ namespace Pkcs11Signing
 
                     // Raw CKM_RSA_PKCS only adds PKCS#1 v1.5 padding, so the data passed in must
                     // already carry its algorithm identifier.
-                    mechanism = new Mechanism(CKM.CKM_RSA_PKCS);
+                    mechanism = Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
                 }
                 else
                 {
@@ -157,27 +157,27 @@ namespace Pkcs11Signing
         /// Maps the .NET hash name to the token's digest mechanism. The caller owns the returned
         /// Mechanism and must dispose it.
         /// </summary>
-        private static Mechanism GetHashAlgorithmIdentifiedMechanism(HashAlgorithmName hashAlgorithm)
+        private static IMechanism GetHashAlgorithmIdentifiedMechanism(HashAlgorithmName hashAlgorithm)
         {
             if (hashAlgorithm == HashAlgorithmName.MD5)
             {
-                return new Mechanism(CKM.CKM_MD5);
+                return Factories.MechanismFactory.Create(CKM.CKM_MD5);
             }
             else if (hashAlgorithm == HashAlgorithmName.SHA1)
             {
-                return new Mechanism(CKM.CKM_SHA_1);
+                return Factories.MechanismFactory.Create(CKM.CKM_SHA_1);
             }
             else if (hashAlgorithm == HashAlgorithmName.SHA256)
             {
-                return new Mechanism(CKM.CKM_SHA256);
+                return Factories.MechanismFactory.Create(CKM.CKM_SHA256);
             }
             else if (hashAlgorithm == HashAlgorithmName.SHA384)
             {
-                return new Mechanism(CKM.CKM_SHA384);
+                return Factories.MechanismFactory.Create(CKM.CKM_SHA384);
             }
             else if (hashAlgorithm == HashAlgorithmName.SHA512)
             {
-                return new Mechanism(CKM.CKM_SHA512);
+                return Factories.MechanismFactory.Create(CKM.CKM_SHA512);
             }
             else
             {
@@ -187,7 +187,7 @@ namespace Pkcs11Signing
 
         protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
         {
-            Mechanism mechanism = null;
+            IMechanism mechanism = null;
 
             try
             {
@@ -205,7 +205,7 @@ namespace Pkcs11Signing
 
         protected override byte[] HashData(System.IO.Stream data, HashAlgorithmName hashAlgorithm)
         {
-            Mechanism mechanism = null;
+            IMechanism mechanism = null;
 
             try
             {

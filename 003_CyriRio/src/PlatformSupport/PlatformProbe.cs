@@ -17,7 +17,7 @@ namespace PlatformSupport
       if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return FolderKind.Mac;
       // Any system other than Windows, Linux or macOS is rejected, with its description in the
       // message.
-      throw new PlatformNotSupportedException(string.Format(Localization.OperatingSystemNotSupported,
+      throw new PlatformNotSupportedException(string.Format(CyriRio.WebSigner.Client.Properties.Resources.OperatingSystemNotSupported,
       RuntimeInformation.OSDescription));
     }
   }

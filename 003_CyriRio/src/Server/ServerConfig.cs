@@ -157,7 +157,7 @@ namespace Server
             // the empty-URL config from Load.
             if (StringValidator.cpm(this.ServerUrl, StringValidator.cpj) == false)
             {
-                Platform.SecureStore.ayk<ServerConfig>(ServerConfig.GetConfigFileName(this.ServerUrl), this);
+                CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig>((string)ServerConfig.GetConfigFileName(this.ServerUrl), this);
             }
         }
         
@@ -169,7 +169,7 @@ namespace Server
         {
             string url = (string)serverUrl;
             string path = ((string)(ServerConfig.GetConfigFileName(url)));
-            ServerConfig config = Platform.SecureStore.ayl<ServerConfig>(path, ref ServerConfig.saveDisabled);
+            ServerConfig config = CyriRio.WebSigner.Client.Settings.SettingsStore.ReadSettingsFile<ServerConfig>(path, ref ServerConfig.saveDisabled);
             if (config != null)
             {
                 return config;
@@ -177,7 +177,7 @@ namespace Server
             // The legacy file path is built from the per-server file's location, not from the
             // app-data folder directly.
             string legacyPath = ExceptionMessages.cpf(KeyBuilder.cml(it.cud(it.cud(new FileInfo(path), it.cua), it.cub), KeyBuilder.clt), ((string)(ServerConfig.GetResourceString(2268))), ExceptionMessages.cpe);
-            ServerConfig[] legacyConfigs = Platform.SecureStore.ayl<ServerConfig[]>(legacyPath, ref ServerConfig.saveDisabled);
+            ServerConfig[] legacyConfigs = CyriRio.WebSigner.Client.Settings.SettingsStore.ReadSettingsFile<ServerConfig[]>(legacyPath, ref ServerConfig.saveDisabled);
             if (legacyConfigs == null)
             {
                 config = null;
@@ -197,7 +197,7 @@ namespace Server
             }
             // The per-server file is written before the legacy file is touched, so an interruption
             // leaves the entry in at least one place.
-            Platform.SecureStore.ayk<ServerConfig>(path, config);
+            CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig>(path, config);
             List<ServerConfig> remaining = legacyConfigs.ToList();
             // Remove uses reference equality, which holds because config was taken from this same
             // array.
@@ -211,7 +211,7 @@ namespace Server
                 }
                 else
                 {
-                    Platform.SecureStore.ayk<ServerConfig[]>(legacyPath, ((ServerConfig[])(ServerConfig.ToArrayObject(remaining))));
+                    CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig[]>(legacyPath, ((ServerConfig[])(ServerConfig.ToArrayObject(remaining))));
                 }
             }
             return config;
@@ -219,7 +219,7 @@ namespace Server
         
         private static string GetConfigFilePath(object serverUrl)
         {
-            return ExceptionMessages.cpf(KeyBuilder.cml(Platform.SecureStore.aym(), KeyBuilder.clt), ExceptionMessages.cpf(((string)(ServerConfig.GetUrlObject(serverUrl))), ((string)(ServerConfig.GetResourceString(2298))), ExceptionMessages.cpd), ExceptionMessages.cpe);
+            return ExceptionMessages.cpf(KeyBuilder.cml(CyriRio.WebSigner.Client.Settings.SettingsStore.EnsureSettingsDirectory(), KeyBuilder.clt), ExceptionMessages.cpf(((string)(ServerConfig.GetUrlObject(serverUrl))), ((string)(ServerConfig.GetResourceString(2298))), ExceptionMessages.cpd), ExceptionMessages.cpe);
         }
         
         static ServerConfig()

@@ -69,6 +69,14 @@ namespace SignatureClient
         private sealed class DefaultSessionRequest : SignatureSessionRequest
         {
             /// <summary>
+            /// The simulated session "mockup" with its two sample requests.
+            /// </summary>
+            public DefaultSessionRequest()
+                : base("mockup", "WebSigner", signatureRequests(), null, new InvalidCertificate[0], null, null, new Uri(@"http://192.168.2.11/WebSigner/"))
+            {
+            }
+
+            /// <summary>
             /// Built fresh on each call, so callers never share request instances.
             /// </summary>
             private static SignatureRequest[] signatureRequests()

@@ -47,17 +47,17 @@ namespace Signing
                 {
                     // RAW content is already a hash and is signed as is; any other type is hashed
                     // with HashAlgorithm first.
-                    if (signatureRequest.Content.SignatureType == SignatureType.RAW)
-                        signature = await asyncPrivateKey.SignHashAsync(signatureRequest.Content.Data, signatureRequest.HashAlgorithm);
+                    if (signatureRequest.Content.SignatureType == SignatureType.Hash)
+                        signature = await asyncPrivateKey.SignHashAsync(signatureRequest.Content.GetContentData(), signatureRequest.HashAlgorithm);
                     else
-                        signature = await asyncPrivateKey.SignDataAsync(signatureRequest.Content.Data, signatureRequest.HashAlgorithm);
+                        signature = await asyncPrivateKey.SignDataAsync(signatureRequest.Content.GetContentData(), signatureRequest.HashAlgorithm);
                 }
                 else
                 {
-                    if (signatureRequest.Content.SignatureType == SignatureType.RAW)
-                        signature = privateKey.SignHash(signatureRequest.Content.Data, signatureRequest.HashAlgorithm);
+                    if (signatureRequest.Content.SignatureType == SignatureType.Hash)
+                        signature = privateKey.SignHash(signatureRequest.Content.GetContentData(), signatureRequest.HashAlgorithm);
                     else
-                        signature = privateKey.SignData(signatureRequest.Content.Data, signatureRequest.HashAlgorithm);
+                        signature = privateKey.SignData(signatureRequest.Content.GetContentData(), signatureRequest.HashAlgorithm);
                 }
 
                 r = new SignatureResponse(signatureRequest.Id, signature);

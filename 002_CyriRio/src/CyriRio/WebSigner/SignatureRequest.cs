@@ -26,6 +26,21 @@ namespace CyriRio.WebSigner
 			private string _title;
 
 			/// <summary>
+			/// Carries the data, title, link flag and signature type of any content over the wire;
+			/// content that did not come with the request stays without data.
+			/// </summary>
+			public WrappedContent(ContentBase content)
+				: base(content.SignatureType)
+			{
+				if (content.HasContent)
+				{
+					this.Content = content.GetContentData();
+				}
+				_title = content.GetContentTitle();
+				_isLink = content.IsLink;
+			}
+
+			/// <summary>
 			/// Explicit member names fix the wire contract, so renaming the C# members does not
 			/// change the serialized form.
 			/// </summary>
@@ -57,6 +72,22 @@ namespace CyriRio.WebSigner
 		#endregion
 
 		private ContentBase _content;
+
+		/// <summary>
+		/// Initializes a request for the given content with a new <see cref="SignatureBase.Id"/> and SHA-256.
+		/// </summary>
+		public SignatureRequest(ContentBase content, SignaturePurpose purpose)
+			: base(Guid.NewGuid())
+		{
+			this._hashAlgorithm = HashAlgorithmName.SHA256.Name;
+			this.Content = content;
+		}
+
+		/// <summary>
+		/// Gets or sets the state of this request.
+		/// </summary>
+		[DataMember]
+		public CyriRio.WebSigner.Client.Types.SignatureRequestStatus Status { get; set; }
 
 		/// <summary>
 		/// Gets the <see cref="HashAlgorithmName"/> that should be used to compute the hash of <see cref="Content"/>.

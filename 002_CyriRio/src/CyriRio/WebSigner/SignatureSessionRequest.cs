@@ -46,7 +46,21 @@ namespace CyriRio.WebSigner
             this._AppInfo = new AppInfoPayload(this, certificates);
         }
 
-       
+        /// <summary>
+        /// The copy that Clone makes: every field, the licence payload included.
+        /// </summary>
+        protected SignatureSessionRequest(SignatureSessionRequest other)
+            : base(other.SessionId)
+        {
+            _AppInfo = other._AppInfo;
+            _AbsoluteApplicationRootUrl = other._AbsoluteApplicationRootUrl;
+            _SignatureRequests = other._SignatureRequests;
+            _ApplicationName = other._ApplicationName;
+            _InvalidCertificates = other._InvalidCertificates;
+            _LogoBitmap = other._LogoBitmap;
+            _UseCachedCustomLogo = other._UseCachedCustomLogo;
+        }
+
         protected SignatureSessionRequest Clone()
         {
             return new SignatureSessionRequest(this);

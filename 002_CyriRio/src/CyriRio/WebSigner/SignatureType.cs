@@ -7,6 +7,11 @@ namespace CyriRio.WebSigner
     {
         Data = 1,
 
-        Hash
+        Hash,
+
+        /// <summary>
+        /// The simulated session's hash content, signed as data.
+        /// </summary>
+        CadesHash
     }
 }

@@ -163,7 +163,7 @@ namespace App.Caching
                 // Asked at most once per instance: the flag is set before the lookup, so a null
                 // result or an exception still leaves later calls going straight to the supplied
                 // delegate.
-                NetworkCredential creds = CyriRio.WebSigner.Client.WebProxy.WebProxyHelper.GetProxyCredentials(this._endPointContextAddress);
+                NetworkCredential creds = CyriRio.WebSigner.Client.WebProxy.WebProxyHelper.GetStoredCredentials(this._endPointContextAddress);
                 if (creds != null)
                     return Task.FromResult(creds);
             }

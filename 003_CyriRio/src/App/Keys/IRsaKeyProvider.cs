@@ -11,6 +11,6 @@ namespace App.Keys
         /// <summary>
         /// Password defaults to null, used when PrivateKeyPasswordRequired is false.
         /// </summary>
-        RSA GetRsaKey(string password = null);
+        RSA GetPrivateKey(string password = null);
     }
 }

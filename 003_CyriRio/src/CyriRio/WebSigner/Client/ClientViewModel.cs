@@ -349,7 +349,7 @@ namespace CyriRio.WebSigner.Client
 					}));
 
 					var signatures = await new global::Signing.SignatureService(this.SelectedCertificate)
-						.SignBatchAsync(_session.DataToSign);
+						.SignBatchAsync(_session.SignatureRequests);
 					Console.WriteLine(Properties.Resources.AllSignaturesCreated);
 
 					response = new SignatureSessionResponse(this.ActiveSessionId, SelectedCertificate.Certificate, signatures);
@@ -465,11 +465,11 @@ namespace CyriRio.WebSigner.Client
 				{
 					// First throws if the server names a thumbprint that is not in certs; it is
 					// matched case-sensitively, unlike the selection lookup in AddNewCertificate.
-					certs.First(c => c.GetIdentityKey() == invalid.Thumbprint).MarkInvalid(invalid.Error);
+					certs.First(c => c.GetIdentityKey() == invalid.Thumbprint).MarkInvalid(invalid.ErrorMessage);
 				}
 			}
 
-			var requests = _session.DataToSign;
+			var requests = _session.SignatureRequests;
 			// SHA-2 support is only checked when at least one request uses SHA-256.
 			if (requests == null || !requests.Any(r => r.HashAlgorithm == HashAlgorithmName.SHA256))
 			{
@@ -531,9 +531,9 @@ namespace CyriRio.WebSigner.Client
 		private void UpdateLogo()
 		{
 			var oldLogo = _sessionInfo.Logo;
-			if (!_session.UseDefaultLogo)
+			if (!_session.UseCachedCustomLogo)
 			{
-				_sessionInfo.Logo = _session.Logo;
+				_sessionInfo.Logo = _session.LogoBitmap;
 			}
 			// The comparison is by reference, so the change event fires only when a different
 			// array is assigned.
@@ -732,7 +732,7 @@ namespace CyriRio.WebSigner.Client
 					this.UpdateLogo();
 					this.ApplyInvalidCertificates(certs);
 
-					if (_session.DataToSign.Length == 0)
+					if (_session.SignatureRequests.Length == 0)
 					{
 						this.ShowStatusMessage(Properties.Resources.NotFoundContentForSigning, false);
 						this.OnConnectionLost();
@@ -754,13 +754,13 @@ namespace CyriRio.WebSigner.Client
 					var documentBaseUri = new Uri(string.Concat(_service.GetDocumentBaseDownloadUrl().ToString(), sessionId, "/"));
 					// With one document the item gets no index; with several they are numbered
 					// from 1, for example 1, 2, 3 for three documents.
-					if (_session.DataToSign.Length <= 1)
+					if (_session.SignatureRequests.Length <= 1)
 					{
-						return _session.DataToSign.Select(r => new SignatureRequestItem(this, r, documentBaseUri, null)).ToArray();
+						return _session.SignatureRequests.Select(r => new SignatureRequestItem(this, r, documentBaseUri, null)).ToArray();
 					}
 
 					int index = 1;
-					return _session.DataToSign.Select(r => new SignatureRequestItem(this, r, documentBaseUri, index++)).ToArray();
+					return _session.SignatureRequests.Select(r => new SignatureRequestItem(this, r, documentBaseUri, index++)).ToArray();
 				}
 				catch (Exception ex)
 				{
@@ -874,9 +874,9 @@ namespace CyriRio.WebSigner.Client
 		/// </summary>
 		private async Task<bool> LoadContentsToSign()
 		{
-			// Only requests that already carry content are refreshed; false, meaning one is
-			// missing from the server reply, makes SignAsync send no signature.
-			var requests = _session.DataToSign.Where(r => !string.IsNullOrEmpty(r.Content)).ToArray();
+			// Only requests whose content did not come with the session are fetched; false,
+			// meaning one is missing from the server reply, makes SignAsync send no signature.
+			var requests = _session.SignatureRequests.Where(r => !r.Content.HasContent).ToArray();
 			if (requests.Length == 0)
 			{
 				return true;

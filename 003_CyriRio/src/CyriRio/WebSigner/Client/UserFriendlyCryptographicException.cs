@@ -12,7 +12,20 @@ namespace CyriRio.WebSigner.Client
             UserCanceled = 0,
             NoCard = 1,
             NoPIN = 2,
-            BadPassword = 3
+            BadPassword = 3,
+            Canceled = UserCanceled,
+            OperationCancelled = UserCanceled,
+            AccessToPrivateKey = BadPassword,
+            DecryptionFailed = BadPassword,
+            PrivateKeyPinIncorrect = BadPassword,
+            KeyNotFound = NoCard,
+            NotAuthenticated = NoPIN
+        }
+
+        public UserFriendlyCryptographicException(UserFriendlyMessageType messageType, Exception inner)
+            : base(GetMessage(messageType), inner)
+        {
+            this.MessageType = messageType;
         }
 
         private UserFriendlyMessageType messageType;

@@ -16,6 +16,12 @@ namespace CyriRio.WebSigner.Client
 
         public WaitingInfo WaitingInfo => waitingInfo;
 
+        protected ViewModelBase()
+        {
+            waitingInfo = new WaitingInfo();
+            ((INotifyPropertyChanged)waitingInfo).PropertyChanged += vm_OnPropertyChanged;
+        }
+
         private void vm_OnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(nameof(WaitingInfo));

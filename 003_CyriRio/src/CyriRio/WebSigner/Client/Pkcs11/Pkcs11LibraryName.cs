@@ -66,7 +66,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
             if (platform == i.FolderKind.Windows)
                 return new string[] { @"C:\Windows\System32" };
 
-            if (platform == i.FolderKind.OSX)
+            if (platform == i.FolderKind.Mac)
                 return new string[] { @"/usr/local/lib", @"/usr/lib" };
 
             if (platform == i.FolderKind.Linux)
@@ -97,7 +97,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
                     yield return new Pkcs11LibraryName(new FileInfo(@"C:\Windows\System32\opensc-pkcs11.dll"));
                     yield return new Pkcs11LibraryName(new FileInfo(@"C:\Windows\SysWOW64\opensc-pkcs11.dll"));
                 }
-                else if (platform == i.FolderKind.OSX)
+                else if (platform == i.FolderKind.Mac)
                 {
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/pkcs11/opensc-pkcs11.dylib"));
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/libp11proxy.dylib"));
@@ -130,7 +130,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
                     yield return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SysWOW64"));
                     yield return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "pkcs11", "lib"));
                 }
-                else if (platform == i.FolderKind.OSX || platform == i.FolderKind.Linux)
+                else if (platform == i.FolderKind.Mac || platform == i.FolderKind.Linux)
                 {
                     yield return new DirectoryInfo(@"/usr/lib");
                     yield return new DirectoryInfo(@"/usr/lib64");
@@ -185,7 +185,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
                 return;
             }
 
-            if (platform == i.FolderKind.OSX)
+            if (platform == i.FolderKind.Mac)
             {
                 _libName = osxName;
                 return;

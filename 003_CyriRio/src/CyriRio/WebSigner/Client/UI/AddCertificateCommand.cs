@@ -31,7 +31,7 @@ namespace CyriRio.WebSigner.Client.UI
         /// <param name="parameter">Data used by the command.  If the command does not require data to be passed, this object can be set to null.</param>
         public async void Execute(object parameter)
         {
-            await this.viewModel.we();
+            await this.viewModel.AddNewCertificate();
         }
 
         /// <summary>

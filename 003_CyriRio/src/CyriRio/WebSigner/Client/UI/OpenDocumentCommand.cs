@@ -47,7 +47,7 @@ namespace CyriRio.WebSigner.Client.UI
 
             // The result decides between opening the browser and showing the URL in a message;
             // results other than the three handled ones do nothing.
-            var openResult = PlatformProbe.DetectPlatform();
+            var openResult = ClientUtil.GetBrowserOpenerState();
 
             switch (openResult)
             {

@@ -18,7 +18,7 @@ namespace CyriRio.WebSigner.Client.UI
         public bool CanExecute(object parameter)
         {
             // The command stays disabled until SetPendingAction has supplied a follow-up action.
-            return this._viewModel.CanSign() && this._dispatcherInvokeFunc != null && !this._isStarted;
+            return this._viewModel.CanSign && this._dispatcherInvokeFunc != null && !this._isStarted;
         }
 
         /// <summary>

@@ -35,8 +35,8 @@ namespace CyriRio.WebSigner.Client.UI
         {
             get
             {
-                return this.SignatureRequest.OriginalDocument.IsLink ? string.Empty :
-                    this.SignatureRequest.OriginalDocument.Name;
+                return this.SignatureRequest.Content.IsLink ? string.Empty :
+                    this.SignatureRequest.Content.GetContentTitle();
             }
         }
 
@@ -44,8 +44,8 @@ namespace CyriRio.WebSigner.Client.UI
         {
             get
             {
-                return this.SignatureRequest.OriginalDocument.IsLink
-                ? this.SignatureRequest.OriginalDocument.Name
+                return this.SignatureRequest.Content.IsLink
+                ? this.SignatureRequest.Content.GetContentTitle()
                 : string.Empty;
             }
         }

@@ -157,12 +157,12 @@ namespace Keys
 
         public byte[] SignHash(byte[] hash, CyriRio.WebSigner.HashAlgorithmName hashAlgorithmName)
         {
-            return this.cspRsa.SignHash(hash, hashAlgorithmName.ToSystemHashAlgorithmName(), RSASignaturePadding.Pkcs1);
+            return this.cspRsa.SignHash(hash, hashAlgorithmName.NetCoreHashAlgorithmName, RSASignaturePadding.Pkcs1);
         }
 
         public byte[] SignData(byte[] data, CyriRio.WebSigner.HashAlgorithmName hashAlgorithmName)
         {
-            return this.cspRsa.SignData(data, 0, data.Length, hashAlgorithmName.ToSystemHashAlgorithmName(), RSASignaturePadding.Pkcs1);
+            return this.cspRsa.SignData(data, 0, data.Length, hashAlgorithmName.NetCoreHashAlgorithmName, RSASignaturePadding.Pkcs1);
         }
 
         public bool IsReadyForSha2()

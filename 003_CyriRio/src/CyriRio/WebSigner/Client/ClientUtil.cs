@@ -1,0 +1,70 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using i;
+using PlatformSupport;
+
+namespace CyriRio.WebSigner.Client
+{
+    internal static class ClientUtil
+    {
+        /// <summary>
+        /// Tells whether this platform has a program that opens a URL in the browser: OK when it
+        /// has one, NoBrowser when it has none, Error when the look-up failed.
+        /// </summary>
+        internal static FolderKind GetBrowserOpenerState()
+        {
+            try
+            {
+                var opener = GetBrowserOpener(PlatformProbe.DetectPlatform());
+                if (opener == null)
+                {
+                    return FolderKind.OK;
+                }
+
+                var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+                return path.Split(Path.PathSeparator).Any(d => d.Length > 0 && File.Exists(Path.Combine(d, opener)))
+                    ? FolderKind.OK
+                    : FolderKind.NoBrowser;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                return FolderKind.Error;
+            }
+        }
+
+        /// <summary>
+        /// Opens the URL with the platform's opener: xdg-open, open, or the Windows shell.
+        /// </summary>
+        internal static void OpenUrlInBrowserInNewWindow(string url)
+        {
+            var opener = GetBrowserOpener(PlatformProbe.DetectPlatform());
+            if (opener == null)
+            {
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            }
+            else
+            {
+                Process.Start(new ProcessStartInfo(opener) { ArgumentList = { url }, UseShellExecute = false });
+            }
+        }
+
+        /// <summary>
+        /// The program that opens a URL; null where the shell opens it itself.
+        /// </summary>
+        private static string GetBrowserOpener(FolderKind platform)
+        {
+            switch (platform)
+            {
+                case FolderKind.Linux:
+                    return "xdg-open";
+                case FolderKind.Mac:
+                    return "open";
+                default:
+                    return null;
+            }
+        }
+    }
+}

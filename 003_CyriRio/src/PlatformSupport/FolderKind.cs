@@ -1,0 +1,15 @@
+namespace i
+{
+    /// <summary>
+    /// The desktop platforms the client runs on, and the outcomes of handing a URL to a browser.
+    /// </summary>
+    internal enum FolderKind
+    {
+        Windows,
+        Mac,
+        Linux,
+        OK,
+        NoBrowser,
+        Error
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CyriRio.WebSigner.Tests
+{
+    /// <summary>
+    /// The client keeps process-wide settings (ClientSettings, the settings folder, the home
+    /// folder's certificate store): every test run starts from an empty home and settings folder.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "websigner-tests-" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            var settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings");
+            if (Directory.Exists(settings))
+            {
+                Directory.Delete(settings, true);
+            }
+        }
+    }
+}
