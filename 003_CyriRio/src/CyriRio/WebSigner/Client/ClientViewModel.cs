@@ -463,9 +463,9 @@ namespace CyriRio.WebSigner.Client
 			{
 				foreach (var invalid in _session.InvalidCertificates)
 				{
-					// First throws if the server names a thumbprint that is not in certs; it is
-					// matched case-sensitively, unlike the selection lookup in AddNewCertificate.
-					certs.First(c => c.GetIdentityKey() == invalid.Thumbprint).MarkInvalid(invalid.ErrorMessage);
+					// First throws if the server names a thumbprint that is not in certs; the server
+					// sends it in lower case, so it is matched without regard to case.
+					certs.First(c => string.Equals(c.GetIdentityKey(), invalid.Thumbprint, StringComparison.OrdinalIgnoreCase)).MarkInvalid(invalid.ErrorMessage);
 				}
 			}
 
