@@ -25,7 +25,7 @@ namespace SessionServer
 
         public FileContent(string title) : base(SignatureType.Data) { _title = title; }
 
-        public FileContent(string title, byte[] data) : base(data, SignatureType.Data) { _title = title; }
+        public FileContent(string title, byte[] data, SignatureType type = SignatureType.Data) : base(data, type) { _title = title; }
 
         public override bool IsLink => true;
 
@@ -63,7 +63,7 @@ namespace SessionServer
     internal static class Program
     {
         private const string Usage =
-            "usage: SessionServer [--port N] [--files-dir DIR] [--session ID] [--expire-after SECONDS] [--text \"some text\"]... [file path]...\n" +
+            "usage: SessionServer [--port N] [--files-dir DIR] [--session ID] [--expire-after SECONDS] [--text \"some text\"]... [--hash BASE64]... [file path]...\n" +
             "       SessionServer proxy --port N --user U --password P";
 
         internal static readonly ManualResetEventSlim StopRequested = new ManualResetEventSlim(false);
@@ -141,6 +141,7 @@ namespace SessionServer
             _sessionId = Guid.NewGuid().ToString("N");
             _filesDir = Directory.GetCurrentDirectory();
             var items = new List<KeyValuePair<bool, string>>(); // true = text, false = file path
+            var hashes = new List<byte[]>(); // already hashed content (SignatureType.Hash), sent with the session
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -154,6 +155,7 @@ namespace SessionServer
                             throw new UsageException("bad --expire-after " + v);
                         break;
                     case "--text": items.Add(new KeyValuePair<bool, string>(true, Value(args, ref i))); break;
+                    case "--hash": hashes.Add(Convert.FromBase64String(Value(args, ref i))); break;
                     default:
                         if (args[i].StartsWith("--")) throw new UsageException("unknown option " + args[i]);
                         items.Add(new KeyValuePair<bool, string>(false, args[i]));
@@ -177,6 +179,12 @@ namespace SessionServer
                     var full = new FileContent(name, File.ReadAllBytes(item.Value));
                     Documents.Add(new Document { Request = new SignatureRequest(full, SignaturePurpose.Created()), Full = full, Announced = new FileContent(name) });
                 }
+            }
+
+            foreach (var hash in hashes)
+            {
+                var content = new FileContent("hash", hash, SignatureType.Hash);
+                Documents.Add(new Document { Request = new SignatureRequest(content, SignaturePurpose.Created()), Full = content, Announced = content });
             }
 
             if (port == 0)
