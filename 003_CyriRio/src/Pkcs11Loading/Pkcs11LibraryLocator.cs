@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using CyriRio.WebSigner.Client.Pkcs11;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
@@ -14,6 +15,16 @@ namespace Pkcs11Loading
     internal sealed class Pkcs11LibraryLocator
     {
         private readonly Pkcs11LibraryName _libraryName;
+
+        /// <summary>
+        /// Pkcs11Interop imports dlopen from "libdl", a name glibc systems without development
+        /// files do not have: there it is mapped to libdl.so.2, elsewhere the default applies.
+        /// </summary>
+        static Pkcs11LibraryLocator()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(IPkcs11Library).Assembly, (name, assembly, searchPath) =>
+                name == "libdl" && RuntimeInformation.IsOSPlatform(OSPlatform.Linux) && NativeLibrary.TryLoad("libdl.so.2", out var handle) ? handle : IntPtr.Zero);
+        }
 
         private Pkcs11LibraryLocator(Pkcs11LibraryName libraryName)
         {

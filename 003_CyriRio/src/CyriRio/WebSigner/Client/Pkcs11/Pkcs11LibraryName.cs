@@ -56,21 +56,21 @@ namespace CyriRio.WebSigner.Client.Pkcs11
         }
 
         /// <summary>
-        /// Returns folder paths, not library names. Throws on any platform other than Windows, OSX
-        /// or Linux.
+        /// Returns the endings of this platform's library file names, which the file dialog's
+        /// filter prefixes with '*'. Throws on any platform other than Windows, OSX or Linux.
         /// </summary>
         internal static string[] GetPlatformLibraryNames()
         {
             i.FolderKind platform = GetCurrentPlatform();
 
             if (platform == i.FolderKind.Windows)
-                return new string[] { @"C:\Windows\System32" };
+                return new string[] { @".dll" };
 
             if (platform == i.FolderKind.Mac)
-                return new string[] { @"/usr/local/lib", @"/usr/lib" };
+                return new string[] { @".dylib", @".so" };
 
             if (platform == i.FolderKind.Linux)
-                return new string[] { @"/usr/lib" };
+                return new string[] { @".so" };
 
             throw new PlatformNotSupportedException();
         }
