@@ -124,7 +124,7 @@ namespace Pkcs11Signing
 
                 if (padding == RSASignaturePadding.Pkcs1)
                 {
-                    // Calls the inherited two-argument SignHash, whose result is checked for null
+                    // Calls the two-argument SignHash (the DigestInfo), whose result is checked for null
                     // before it is used as the data signed by CKM_RSA_PKCS.
                     output = SignHash(hash, hashAlgorithm);
 
