@@ -87,6 +87,7 @@ namespace CyriRio.WebSigner.Client
                 // so it is re-evaluated on every change.
                 this.Remove.RaiseCanExecuteChanged();
                 this.OnPropertyChanged(nameof(SelectedTabIndex));
+                this.OnPropertyChanged(nameof(Pkcs11LibrariesScanVisible));
             }
         }
 
@@ -136,6 +137,12 @@ namespace CyriRio.WebSigner.Client
                 this.hasChanges = value;
             }
         }
+
+        /// <summary>
+        /// The thumbprint of the certificate of the file added last, so the main window can select
+        /// it; null until a file was added.
+        /// </summary>
+        public string LastAddedCertificateThumbprint { get; private set; }
 
         public ObservableCollection<string> Files
         {
@@ -239,6 +246,7 @@ namespace CyriRio.WebSigner.Client
             // Despite its name, this check also records the file in PemFiles, so it must only run
             // once a duplicate has been ruled out.
             settings.PemFiles = settings.PemFiles.Concat(new[] { fileInfo.FullName }).ToArray();
+            this.LastAddedCertificateThumbprint = keyStoreCertificate.Certificate.Thumbprint;
             return true;
         }
 
@@ -298,6 +306,7 @@ namespace CyriRio.WebSigner.Client
                         CertificateThumbprint = certificate.Thumbprint
                     }
                 }).ToArray();
+                this.LastAddedCertificateThumbprint = certificate.Thumbprint;
             }
 
             // Settings gain an entry only when a certificate was obtained. Cancelling the prompt

@@ -1,4 +1,6 @@
+using System;
 using Avalonia;
+using Avalonia.Dialogs;
 using CyriRio.WebSigner.Client.Windows;
 
 namespace CyriRio.WebSigner.Client
@@ -18,8 +20,10 @@ namespace CyriRio.WebSigner.Client
 
         public static AppBuilder BuildAvaloniaApp()
         {
-            return AppBuilder.Configure<App>()
+            var builder = AppBuilder.Configure<App>()
                 .UsePlatformDetect();
+            // Linux file dialogs otherwise need a desktop portal or GTK; Avalonia's own work anywhere.
+            return OperatingSystem.IsLinux() ? builder.UseManagedSystemDialogs() : builder;
         }
     }
 }
