@@ -67,10 +67,10 @@ namespace CertificateStores
             var search = FileCertificateStore.IsBaseFolder(d) ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             // Union drops duplicate entries by equality, and null results from Open or TryCreate
             // are removed by the filter below.
-            return d.GetFiles("*.pfx", search).Select<FileInfo, ICertificateKeyPair>(KeyStoreCertificate.Open)
-                .Union(d.GetFiles("*.p12", search).Select<FileInfo, ICertificateKeyPair>(KeyStoreCertificate.Open))
-                .Union(d.GetFiles("*.cer", search).Select<FileInfo, ICertificateKeyPair>(PrivateKeyCertificate.TryCreate))
-                .Union(d.GetFiles("*.crt", search).Select<FileInfo, ICertificateKeyPair>(PrivateKeyCertificate.TryCreate))
+            return d.GetFiles("*.pfx", search).Select<FileInfo, ICertificateKeyPair>(PrivateKeyCertificate.TryCreate)
+                .Union(d.GetFiles("*.p12", search).Select<FileInfo, ICertificateKeyPair>(PrivateKeyCertificate.TryCreate))
+                .Union(d.GetFiles("*.cer", search).Select<FileInfo, ICertificateKeyPair>(KeyStoreCertificate.Open))
+                .Union(d.GetFiles("*.crt", search).Select<FileInfo, ICertificateKeyPair>(KeyStoreCertificate.Open))
                 .Where(c => c != null && c.Certificate.NotBefore <= DateTime.Now && c.Certificate.NotAfter >= DateTime.Now)
                 .Select(rsaCertificateProvider => new ProviderCertificate(rsaCertificateProvider));
         }

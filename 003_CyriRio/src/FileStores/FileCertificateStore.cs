@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using App.Crypto;
 using CyriRio.WebSigner.Client.Certificates;
 using CertificateAdapters;
 using CertificateSigning;
@@ -19,12 +20,12 @@ namespace FileStores
         {
             // Both setting lists are read on every call, so changes to configured files apply
             // without restart.
-            IEnumerable<ICertificate> items = ClientSettings.GetInstance().PfxFiles.Select(f => new ProviderCertificate(PrivateKeyCertificate.TryCreate(new FileInfo(f.Path))));
-            IEnumerable<ICertificate> files = ClientSettings.GetInstance().PemFiles.Select(fi => new ProviderCertificate(KeyStoreCertificate.Open(new FileInfo(fi))));
+            IEnumerable<ICertificateKeyPair> items = ClientSettings.GetInstance().PfxFiles.Select(f => PrivateKeyCertificate.TryCreate(new FileInfo(f.Path)));
+            IEnumerable<ICertificateKeyPair> files = ClientSettings.GetInstance().PemFiles.Select(fi => KeyStoreCertificate.Open(new FileInfo(fi)));
 
-            // The null check runs on the wrapper, not on TryCreate's result, so a failed load
-            // still reaches the date check.
-            return items.Union(files).Where(c => c != null && c.Certificate.NotBefore <= DateTime.Now && c.Certificate.NotAfter >= DateTime.Now).ToArray();
+            // The null check runs on TryCreate's and Open's results before wrapping, so a file
+            // that is missing or fails to load is left out and the rest still loads.
+            return items.Union(files).Where(c => c != null && c.Certificate.NotBefore <= DateTime.Now && c.Certificate.NotAfter >= DateTime.Now).Select(c => new ProviderCertificate(c)).ToArray<ICertificate>();
         }
     }
 }
