@@ -36,6 +36,7 @@ namespace CyriRio.WebSigner.Client.Runtime
                 try
                 {
                     httpClient.DownloadFile(serverDownloadFileUri, targetTmpFile.FullName);
+                    targetTmpFile.Refresh();
                 }
                 catch
                 {

@@ -94,7 +94,8 @@ namespace CyriRio.WebSigner.Client.WebProxy
                 var proxyCredentials = await getProxyCredential.Invoke();
                 if (proxyCredentials != null && !proxyCredentials.Equals(WebRequest.DefaultWebProxy.Credentials))
                 {
-                    WebRequest.DefaultWebProxy.Credentials = proxyCredentials;
+                    // a new proxy object: HttpWebRequest keeps the client it made for the old one with the credentials it had then
+                    WebRequest.DefaultWebProxy = new System.Net.WebProxy(WebRequest.DefaultWebProxy.GetProxy(requestUrl)) { Credentials = proxyCredentials };
                     return true;
                 }
                 else
