@@ -28,9 +28,7 @@ namespace CyriRio.WebSigner.Tests
                 store.Open(OpenFlags.ReadWrite);
                 store.Add(osStore);
             }
-            // the folder store hands *.cer files to PrivateKeyCertificate, which reads a PKCS#12
-            // with its key (its *.pfx files go through the PEM reader of the certificate sources)
-            var folderFile = Path.Combine(FileCertificateStore.GetBaseFolder().FullName, "window-folder.cer");
+            var folderFile = Path.Combine(FileCertificateStore.GetBaseFolder().FullName, "window-folder.pfx");
             Directory.CreateDirectory(Path.GetDirectoryName(folderFile));
             File.WriteAllBytes(folderFile, folder.Export(X509ContentType.Pfx));
             var configuredFile = Path.Combine(TestEnvironment.Home, "window-configured.pfx");

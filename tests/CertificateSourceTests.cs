@@ -30,13 +30,13 @@ namespace CyriRio.WebSigner.Tests
     public class CertificateSourceTests
     {
         private static readonly X509Certificate2 Sha1OnlyCertificate = NewCert("sha1only");
-        private static bool registered, sha1OnlyListed;
+        private static bool sha1OnlyListed;
 
         private static ClientSettings Settings => ClientSettings.GetInstance();
 
         static CertificateSourceTests() => CertificateStoreProvider.Add(new Sha1OnlyKey());
 
-        public CertificateSourceTests() => RegisterStores();
+        public CertificateSourceTests() => CyriRio.WebSigner.Client.Windows.BrowserClient.RegisterCertificateStores();
 
         [Fact]
         public async Task OsStoreCertificateIsListedAndSigns()
@@ -254,18 +254,6 @@ namespace CyriRio.WebSigner.Tests
             Settings.PfxFiles = new[] { new PfxFile { Path = scope.In("gone.pfx"), CertificateThumbprint = "00" } };
             Settings.PemFiles = new[] { Write(scope.In("kept.cer"), CertSection(kept) + Section(7758, Key(kept).ExportRSAPrivateKey(), 7824)) };
             Assert.Contains(CertificateStoreProvider.GetCertificateItems(), i => i.GetIdentityKey() == kept.Thumbprint);
-        }
-
-        // Stands in until the merge switches it to BrowserClient.RegisterCertificateStores().
-        private static void RegisterStores()
-        {
-            if (!registered)
-            {
-                registered = true;
-                CertificateStoreProvider.Add(new X509Stores.X509StoreCertificates());
-                CertificateStoreProvider.Add(new BaseStore());
-                CertificateStoreProvider.Add(new FileStores.FileCertificateStore());
-            }
         }
 
         private static X509Certificate2 NewCert(string name, int days = 30)

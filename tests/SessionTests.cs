@@ -27,7 +27,7 @@ namespace CyriRio.WebSigner.Tests
 
             public Window(Uri root, string sessionId)
             {
-                TestStores.Register();
+                CyriRio.WebSigner.Client.Windows.BrowserClient.RegisterCertificateStores();
                 ViewModel = new ClientViewModel(root, sessionId);
                 ViewModel.SetUserInteractiveAction(a => { a(); return Task.CompletedTask; }, () => Closed.TrySetResult(true),
                     description => Task.FromResult(Passwords.Count > 0 ? Passwords.Dequeue() : null), null,
@@ -320,23 +320,6 @@ namespace CyriRio.WebSigner.Tests
                 Assert.Equal("FALS V2 Test", window.ViewModel.SignatureRequests[0].ContentTitleText);
                 Assert.True(window.ViewModel.SignatureRequests[1].SignatureRequest.Content.IsLink);
                 Assert.True(await window.ViewModel.SignAsync());
-            }
-        }
-    }
-
-    /// <summary>The certificate stores as the program registers them, once per test run.</summary>
-    internal static class TestStores
-    {
-        private static bool registered;
-
-        public static void Register()
-        {
-            if (!registered)
-            {
-                registered = true;
-                CyriRio.WebSigner.Client.Certificates.CertificateStoreProvider.Add(new X509Stores.X509StoreCertificates());
-                CyriRio.WebSigner.Client.Certificates.CertificateStoreProvider.Add(new CertificateStores.FileCertificateStore());
-                CyriRio.WebSigner.Client.Certificates.CertificateStoreProvider.Add(new FileStores.FileCertificateStore());
             }
         }
     }

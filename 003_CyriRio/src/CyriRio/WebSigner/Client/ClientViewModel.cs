@@ -266,10 +266,9 @@ namespace CyriRio.WebSigner.Client
 				}
 			}
 
-			// SelectedCertificate may be null after reloading, so GetIdentityKey must tolerate a
-			// null receiver.
+			// SelectedCertificate may be null after reloading (no certificate was listed before).
 			if (dlgResult.SelectedCertificateThumbprint == null ||
-				string.Equals(dlgResult.SelectedCertificateThumbprint, this.SelectedCertificate.GetIdentityKey(), StringComparison.OrdinalIgnoreCase))
+				string.Equals(dlgResult.SelectedCertificateThumbprint, this.SelectedCertificate?.GetIdentityKey(), StringComparison.OrdinalIgnoreCase))
 			{
 				return;
 			}

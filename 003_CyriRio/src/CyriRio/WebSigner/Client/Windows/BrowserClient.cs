@@ -82,6 +82,7 @@ namespace CyriRio.WebSigner.Client.Windows
             CertificateStoreProvider.Add(new X509Stores.X509StoreCertificates());
             CertificateStoreProvider.Add(new CertificateStores.FileCertificateStore());
             CertificateStoreProvider.Add(new FileStores.FileCertificateStore());
+            CertificateStoreProvider.Add(new Pkcs11Keys.Pkcs11CertificateStore());
         }
 
         /// <summary>
