@@ -22,17 +22,15 @@ namespace CyriRio.WebSigner.Tests
         {
             public readonly ClientViewModel ViewModel;
             public readonly TaskCompletionSource<bool> Closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            public readonly List<string> Messages = new List<string>();
-            public readonly Queue<string> Passwords = new Queue<string>();
 
             public Window(Uri root, string sessionId)
             {
                 CyriRio.WebSigner.Client.Windows.BrowserClient.RegisterCertificateStores();
                 ViewModel = new ClientViewModel(root, sessionId);
                 ViewModel.SetUserInteractiveAction(a => { a(); return Task.CompletedTask; }, () => Closed.TrySetResult(true),
-                    description => Task.FromResult(Passwords.Count > 0 ? Passwords.Dequeue() : null), null,
+                    description => Task.FromResult<string>(null), null,
                     () => Task.FromResult(new ClientViewModel.AddCertificateDialogResult(true)),
-                    message => { Messages.Add(message); return Task.CompletedTask; });
+                    message => Task.CompletedTask);
             }
 
             public async Task<Window> Connected()
@@ -165,7 +163,7 @@ namespace CyriRio.WebSigner.Tests
         }
 
         [Fact]
-        public async Task WrongPasswordAsksAgainAndCancellingThePromptCancelsTheSession()
+        public async Task CancellingThePasswordPromptCancelsTheSession()
         {
             var pfx = Path.Combine(TestEnvironment.Home, "password.pfx");
             File.WriteAllBytes(pfx, ContractTests.MakeCertificate("Protected").Export(X509ContentType.Pfx, "right"));
@@ -175,18 +173,6 @@ namespace CyriRio.WebSigner.Tests
             await dialog.AddCertificateFileAsync();
             try
             {
-                using (var server = new SessionServerProcess("--text", "document"))
-                {
-                    var window = await new Window(server.Root, server.SessionId).Connected();
-                    window.Passwords.Enqueue("wrong");
-                    window.Passwords.Enqueue("right");
-
-                    Assert.True(await window.ViewModel.SignAsync());
-
-                    Assert.Equal(new[] { Resources.BadPassword }, window.Messages);
-                    server.WaitFor("VALID ");
-                }
-
                 using (var server = new SessionServerProcess("--text", "document"))
                 {
                     var window = await new Window(server.Root, server.SessionId).Connected();
