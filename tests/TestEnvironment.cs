@@ -19,6 +19,7 @@ namespace CyriRio.WebSigner.Tests
         internal static void Initialize()
         {
             Directory.CreateDirectory(Home);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(Home, true);
             Environment.SetEnvironmentVariable("HOME", Home);
             var settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings");
             if (Directory.Exists(settings))
