@@ -20,9 +20,9 @@ namespace CyriRio.WebSigner.Tests
         {
             // one certificate with its key in each store BrowserClient registers: the OS store,
             // the base certificate folder, and a configured PFX file
-            var osStore = CreateCertificate("CN=window os store");
-            var folder = CreateCertificate("CN=window folder");
-            var configured = CreateCertificate("CN=window configured file");
+            var osStore = CreateCertificate("window os store");
+            var folder = CreateCertificate("window folder");
+            var configured = CreateCertificate("window configured file");
             using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
@@ -64,17 +64,10 @@ namespace CyriRio.WebSigner.Tests
             }
         }
 
-        private static X509Certificate2 CreateCertificate(string subject)
+        private static X509Certificate2 CreateCertificate(string name)
         {
-            using (var rsa = RSA.Create(2048))
-            {
-                var request = new CertificateRequest(subject, rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                using (var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30)))
-                {
-                    // reloaded from a PFX so the key can be stored with the certificate
-                    return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
-                }
-            }
+            // reloaded from a PFX so the key can be stored with the certificate
+            return X509CertificateLoader.LoadPkcs12(ContractTests.MakeCertificate(name).Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
         }
     }
 }
