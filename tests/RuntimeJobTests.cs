@@ -25,7 +25,7 @@ namespace CyriRio.WebSigner.Tests
         private const string RuntimeName = "CyriRio.WebSigner.Client.Runtime";
         private static readonly string Out = AppContext.BaseDirectory;
         private static readonly string[] ClientFiles = { "CyriRio.WebSigner.Client.dll", "CyriRio.WebSigner.dll" };
-        private static readonly string Installer = Path.Combine(TestEnvironment.Home, "Downloads", "WebSignerSetup.run");
+        private static readonly string Installer = Path.Combine(TestEnvironment.Home, "Downloads", "WebSigner Setup.run");
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "runtime-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly List<Process> _stubs = new List<Process>();
 

@@ -206,6 +206,36 @@ namespace CyriRio.WebSigner.Tests
         public async Task DocumentLinkGoesToTheOpenerAndTheServerServesIt()
         {
             var file = TempFile("report.txt", "the report");
+            using (var server = new SessionServerProcess(file))
+            {
+                var window = await new Window(server.Root, server.SessionId).Connected();
+                var document = window.ViewModel.SignatureRequests.Single();
+                Assert.Equal("report.txt", document.ContentTitleLink);
+                var path = Environment.GetEnvironmentVariable("PATH");
+                try
+                {
+                    Environment.SetEnvironmentVariable("PATH", string.Empty);
+                    Assert.Equal(i.FolderKind.NoBrowser, ClientUtil.GetBrowserOpenerState());
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
+
+                var url = await OpenedUrl(document);
+
+                Assert.Contains(document.SignatureRequest.Id.ToString(), url);
+                using (var http = new HttpClient())
+                {
+                    Assert.Equal("the report", await http.GetStringAsync(url));
+                }
+                await window.ViewModel.CancelActiveSession();
+            }
+        }
+
+        /// <summary>Opens the document with stubs/bin first on PATH; returns the one URL the opener stand-in was handed.</summary>
+        private static async Task<string> OpenedUrl(SignatureRequestItem document)
+        {
             var log = Path.Combine(TestEnvironment.Home, "xdg-open.log");
             var path = Environment.GetEnvironmentVariable("PATH");
             var stubs = AppContext.BaseDirectory;
@@ -213,37 +243,23 @@ namespace CyriRio.WebSigner.Tests
             {
                 stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
             }
-            using (var server = new SessionServerProcess(file))
+            try
             {
-                var window = await new Window(server.Root, server.SessionId).Connected();
-                var document = window.ViewModel.SignatureRequests.Single();
-                Assert.Equal("report.txt", document.ContentTitleLink);
-                try
-                {
-                    Environment.SetEnvironmentVariable("PATH", string.Empty);
-                    Assert.Equal(i.FolderKind.NoBrowser, ClientUtil.GetBrowserOpenerState());
-                    Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "bin") + ":" + path);
-                    Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
+                Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "bin") + ":" + path);
+                Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
 
-                    document.OpenDocument.Execute(null);
+                document.OpenDocument.Execute(null);
 
-                    for (var wait = 0; wait < 50 && !File.Exists(log); wait++)
-                    {
-                        await Task.Delay(100);
-                    }
-                    var url = File.ReadAllLines(log).Single();
-                    Assert.Contains(document.SignatureRequest.Id.ToString(), url);
-                    using (var http = new HttpClient())
-                    {
-                        Assert.Equal("the report", await http.GetStringAsync(url));
-                    }
-                }
-                finally
+                for (var wait = 0; wait < 50 && !File.Exists(log); wait++)
                 {
-                    Environment.SetEnvironmentVariable("PATH", path);
-                    File.Delete(log);
+                    await Task.Delay(100);
                 }
-                await window.ViewModel.CancelActiveSession();
+                return File.ReadAllLines(log).Single();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                File.Delete(log);
             }
         }
 
@@ -300,11 +316,12 @@ namespace CyriRio.WebSigner.Tests
         {
             using (new StoreCertificates("Mockup"))
             {
-                var window = await new Window(new Uri("http://127.0.0.1/"), "mockup").Connected();
+                var window = await new Window(new Uri("http://127.0.0.1:5080/signer/"), "mockup").Connected();
 
                 Assert.Equal(new[] { "1-م", "2-م" }, window.ViewModel.SignatureRequests.Select(r => r.RowNumber));
                 Assert.Equal("FALS V2 Test", window.ViewModel.SignatureRequests[0].ContentTitleText);
                 Assert.True(window.ViewModel.SignatureRequests[1].SignatureRequest.Content.IsLink);
+                Assert.StartsWith("http://127.0.0.1:5080/signer/WebSigner/Download.aspxmockup/", await OpenedUrl(window.ViewModel.SignatureRequests[1]));
                 Assert.True(await window.ViewModel.SignAsync());
             }
         }

@@ -24,11 +24,11 @@ namespace CyriRio.WebSigner.Client.Runtime
                     break;
 
                 case OSPlatform.Linux:
-                    Process.Start("xdg-open", installerFile.FullName);
+                    Process.Start("xdg-open", "\"" + installerFile.FullName + "\"");
                     break;
 
                 case OSPlatform.OSX:
-                    Process.Start("open", installerFile.FullName);
+                    Process.Start("open", "\"" + installerFile.FullName + "\"");
                     break;
             }
         }

@@ -15,13 +15,20 @@ namespace SignatureClient
     /// </summary>
     class SignatureSessionClient : ISignatureSessionClient
     {
+        private readonly Uri _serverAppRootUri;
+
+        public SignatureSessionClient(Uri serverAppRootUri)
+        {
+            _serverAppRootUri = serverAppRootUri;
+        }
+
         public async Task<SignatureSessionRequest> ConnectToSession(SignatureSessionConnection connection)
         {
             SignatureSessionRequest signatureSessionRequest = null;
             // Two-second pause before every connection yields the same two sample documents.
             await Task.Delay(2000);
 
-            signatureSessionRequest = new DefaultSessionRequest();
+            signatureSessionRequest = new DefaultSessionRequest(_serverAppRootUri);
             return signatureSessionRequest;
         }
 
@@ -40,7 +47,7 @@ namespace SignatureClient
 
         public Uri GetDocumentBaseDownloadUrl()
         {
-            return new Uri(@"http://192.168.2.11/WebSigner/Download.aspx");
+            return new Uri(_serverAppRootUri, "WebSigner/Download.aspx");
         }
 
         /// <summary>
@@ -71,8 +78,8 @@ namespace SignatureClient
             /// <summary>
             /// The simulated session "mockup" with its two sample requests.
             /// </summary>
-            public DefaultSessionRequest()
-                : base("mockup", "WebSigner", signatureRequests(), null, new InvalidCertificate[0], null, null, new Uri(@"http://192.168.2.11/WebSigner/"))
+            public DefaultSessionRequest(Uri serverAppRootUri)
+                : base("mockup", "WebSigner", signatureRequests(), null, new InvalidCertificate[0], null, null, new Uri(serverAppRootUri, "WebSigner/"))
             {
             }
 

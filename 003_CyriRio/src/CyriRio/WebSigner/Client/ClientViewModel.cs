@@ -715,7 +715,7 @@ namespace CyriRio.WebSigner.Client
 				}
 				else
 				{
-					_service = new global::SignatureClient.SignatureSessionClient();
+					_service = new global::SignatureClient.SignatureSessionClient(serverAppRootUri);
 				}
 			}
 
