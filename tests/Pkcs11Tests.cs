@@ -56,15 +56,8 @@ namespace CyriRio.WebSigner.Tests
 
         private static void Run(params string[] arguments)
         {
-            var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (directory != null && !File.Exists(Path.Combine(directory.FullName, "stubs", "softhsm-token.sh")))
-            {
-                directory = directory.Parent;
-            }
-
-            Assert.True(directory != null, "stubs/softhsm-token.sh not found above " + AppContext.BaseDirectory);
             var start = new ProcessStartInfo("bash") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(directory.FullName, "stubs", "softhsm-token.sh"));
+            start.ArgumentList.Add(Path.Combine(TestEnvironment.Stubs, "softhsm-token.sh"));
             foreach (var argument in arguments)
             {
                 start.ArgumentList.Add(argument);

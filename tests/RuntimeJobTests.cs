@@ -191,8 +191,7 @@ namespace CyriRio.WebSigner.Tests
                 info.Environment.Remove(name);
             if (proxy != null)
                 info.Environment["http_proxy"] = proxy;
-            string stubs = Path.Combine(Out, "..", "..", "..", "..", "stubs", "bin");
-            info.Environment["PATH"] = Path.GetFullPath(stubs) + Path.PathSeparator + info.Environment["PATH"];
+            info.Environment["PATH"] = Path.Combine(TestEnvironment.Stubs, "bin") + Path.PathSeparator + info.Environment["PATH"];
             info.Environment["XDG_OPEN_LOG"] = Path.Combine(_dir, "xdg-open.log");
             info.Environment["HOME"] = TestEnvironment.Home;
             File.Delete(Path.Combine(_dir, "xdg-open.log"));

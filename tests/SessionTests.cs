@@ -238,14 +238,9 @@ namespace CyriRio.WebSigner.Tests
         {
             var log = Path.Combine(TestEnvironment.Home, "xdg-open.log");
             var path = Environment.GetEnvironmentVariable("PATH");
-            var stubs = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(stubs, "WebSigner.slnx")))
-            {
-                stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
-            }
             try
             {
-                Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "bin") + ":" + path);
+                Environment.SetEnvironmentVariable("PATH", Path.Combine(TestEnvironment.Stubs, "bin") + ":" + path);
                 Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
 
                 document.OpenDocument.Execute(null);

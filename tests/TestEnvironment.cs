@@ -15,6 +15,21 @@ namespace CyriRio.WebSigner.Tests
     {
         public static readonly string Home = Path.Combine(Path.GetTempPath(), "websigner-tests-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The checkout's stubs/ folder, found above the test output.</summary>
+        public static string Stubs
+        {
+            get
+            {
+                var directory = new DirectoryInfo(AppContext.BaseDirectory);
+                while (directory != null && !File.Exists(Path.Combine(directory.FullName, "WebSigner.slnx")))
+                {
+                    directory = directory.Parent;
+                }
+                Assert.True(directory != null, "WebSigner.slnx not found above " + AppContext.BaseDirectory);
+                return Path.Combine(directory.FullName, "stubs");
+            }
+        }
+
         [ModuleInitializer]
         internal static void Initialize()
         {
