@@ -42,6 +42,11 @@ namespace CyriRio.WebSigner.Tests
             Assert.Contains("Startup in: " + Path.Combine(runtime, NetFrameworkFolder.NetCore20, "2.10.0.0") + "...", log);
             Assert.Contains(Environment.NewLine + "Run " + Environment.NewLine, log); // the client's Startup ran
 
+            // a client version that names a folder outside netcoreapp2.0 starts nothing
+            log = Run(Runtime("outside"), "asdwebsigner://v1/../2.0.0.0/http://127.0.0.1/ session en-US");
+            Assert.Contains("Invalid client version: ../2.0.0.0", log);
+            Assert.DoesNotContain("Startup in:", log);
+
             string empty = Runtime("none");
             log = Run(empty, null);
 
@@ -92,6 +97,8 @@ namespace CyriRio.WebSigner.Tests
             // named by localhost: GetProxyAddress takes a proxy on the request's own host (127.0.0.1) for no proxy
             string proxy = proxyLines[0].Substring("LISTENING ".Length).Replace("127.0.0.1", "localhost");
             string runtime = Runtime("proxy");
+            // a request that ends with no result is not sent again
+            Assert.True(System.Threading.Tasks.Task.Run(() => WebProxyHelper.DoHttpRequest<object>(() => null, new Uri(root))).Wait(5000));
             using (RSA key = RSA.Create(2048))
             using (X509Certificate2 certificate = new CertificateRequest("CN=SOLRADEXWebSigner", key, System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
                 .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))

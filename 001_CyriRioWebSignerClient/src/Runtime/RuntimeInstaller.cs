@@ -53,9 +53,11 @@ namespace CyriRio.WebSigner.Client.Runtime
                 if (!string.IsNullOrWhiteSpace(contentDisposition))
                 {
                     ContentDispositionHeaderValue headerValue = ContentDispositionHeaderValue.Parse(contentDisposition);
-                    if (!string.IsNullOrWhiteSpace(headerValue.FileName))
+                    // the name alone, without any folder the server put in it, so the file stays in Downloads
+                    string fileName = Path.GetFileName(headerValue.FileName);
+                    if (!string.IsNullOrWhiteSpace(fileName))
                     {
-                        FileInfo targetFile = new FileInfo(Path.Combine(userDir.FullName, headerValue.FileName));
+                        FileInfo targetFile = new FileInfo(Path.Combine(userDir.FullName, fileName));
                         if (targetFile.Exists)
                         {
                             targetFile.Delete();

@@ -19,7 +19,7 @@ namespace CyriRio.WebSigner.Client.Runtime
                     var urlParams = match.Groups[3].Value.Split(' ');
                     if (urlParams.Length >= 2)
                     {
-                        ServerAppRootUri = new Uri(urlParams[0]);
+                        ServerAppRootUri = Uri.TryCreate(urlParams[0], UriKind.Absolute, out Uri serverAppRootUri) ? serverAppRootUri : null;
                         StartupParams = urlParams.Skip(1).ToArray();
                         break;
                     }

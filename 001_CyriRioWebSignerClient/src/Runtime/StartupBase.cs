@@ -70,9 +70,13 @@ namespace CyriRio.WebSigner.Client.Runtime
                     ?.Max()
                     ?.ToString();
             }
-            return clientVersion != null
+            DirectoryInfo clientDirectory = clientVersion != null
                 ? new DirectoryInfo(Path.Combine(currDir, platformDir, clientVersion))
                 : null;
+            // the client folder stays inside the platform folder, whatever the link names as its version
+            if (clientDirectory != null && !clientDirectory.FullName.StartsWith(Path.GetFullPath(Path.Combine(currDir, platformDir)) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new ArgumentException("Invalid client version: " + clientVersion);
+            return clientDirectory;
         }
 
         protected virtual void RunClient(Assembly clientAssembly)

@@ -18,11 +18,12 @@ namespace CyriRio.WebSigner.Client.WebProxy
             where T : class
         {
             T result;
+            bool retry;
             do
             {
-                result = TryDoHttpRequest(action, requestUrl);
+                result = TryDoHttpRequest(action, requestUrl, out retry);
             }
-            while (result == null);
+            while (retry);
             return result;
         }
 
@@ -58,9 +59,10 @@ namespace CyriRio.WebSigner.Client.WebProxy
             return _storedCredentials;
         }
 
-        private static T TryDoHttpRequest<T>(Func<T> action, Uri requestUrl)
+        private static T TryDoHttpRequest<T>(Func<T> action, Uri requestUrl, out bool retry)
             where T : class
         {
+            retry = false;
             try
             {
                 return action.Invoke();
@@ -69,6 +71,7 @@ namespace CyriRio.WebSigner.Client.WebProxy
             {
                 if (ProcessExceptionAsync(ex, requestUrl, null).Result)
                 {
+                    retry = true;
                     return default(T);
                 }
                 else
