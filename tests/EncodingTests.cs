@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Security.Cryptography;
 using Asn1Encoding;
 using Tlv;
@@ -20,10 +21,13 @@ namespace CyriRio.WebSigner.Tests
                 Assert.Equal(3, node.ChildCount);
                 Assert.Equal(der, node.GetBytes());
                 Assert.Null(node.GetChild(3));
+                // bytes after the declared content are no part of the element
+                Assert.Equal(der, new TlvNode(der.Concat(new byte[] { 0x05, 0x00 }).ToArray()).GetBytes());
             }
 
             Assert.Equal(new byte[] { 0x02, 0x02, 0x01, 0x2C }, Asn1Converter.EncodeInteger(300).GetBytes());
             Assert.Equal(new byte[] { 0x02, 0x01, 0x00 }, Asn1Converter.EncodeInteger(0).GetBytes());
+            Assert.Equal(new byte[] { 0x02, 0x02, 0x00, 0x80 }, Asn1Converter.EncodeInteger(128).GetBytes());
             Assert.Equal(300, Asn1Converter.DecodeInteger(new TlvNode(new byte[] { 0x02, 0x02, 0x01, 0x2C })));
         }
 

@@ -142,6 +142,11 @@ namespace CyriRio.WebSigner.Tests
         public async Task Scan_AddsTheNewLibrariesOfTheSearchFolders()
         {
             var dialog = this.Dialog();
+            var changed = new List<string>();
+            ((System.ComponentModel.INotifyPropertyChanged)dialog).PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            dialog.SelectedTabIndex = 2;
+            Assert.True(dialog.Pkcs11LibrariesScanVisible);
+            Assert.Contains(nameof(dialog.Pkcs11LibrariesScanVisible), changed);
 
             await dialog.ScanPkcs11LibrariesAsync();
             await dialog.ScanPkcs11LibrariesAsync();

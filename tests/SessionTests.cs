@@ -77,6 +77,7 @@ namespace CyriRio.WebSigner.Tests
             using (new StoreCertificates("Connect"))
             using (var server = new SessionServerProcess("--text", "first", "--text", "second"))
             using (var single = new SessionServerProcess("--text", "only"))
+            using (var empty = new SessionServerProcess())
             {
                 var window = await new Window(server.Root, server.SessionId).Connected();
                 var vm = window.ViewModel;
@@ -91,6 +92,9 @@ namespace CyriRio.WebSigner.Tests
 
                 var alone = await new Window(single.Root, single.SessionId).Connected();
                 Assert.Null(alone.ViewModel.SignatureRequests.Single().RowNumber);
+                var nothing = await new Window(empty.Root, empty.SessionId).Connected();
+                Assert.Empty(nothing.ViewModel.SignatureRequests);
+                Assert.Equal(Resources.NotFoundContentForSigning, nothing.ViewModel.ConnectionStatusText);
 
                 await vm.CancelActiveSession();
                 await alone.ViewModel.CancelActiveSession();

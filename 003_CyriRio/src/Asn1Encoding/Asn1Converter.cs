@@ -51,6 +51,10 @@ namespace Asn1Encoding
             }
             else
             {
+                // A kept first byte of 0x80 or more would read back as negative, so one zero byte
+                // stays in front of it, as EncodeBytes does.
+                if (bytesData[i] >= 128)
+                    i--;
                 var dataSize = new byte[4 - i];
                 Array.Copy(bytesData, i, dataSize, 0, dataSize.Length);
                 node.Append(dataSize);

@@ -141,7 +141,8 @@ namespace Encryption
 			{
 				return;
 			}
-			int separator = parameters.IndexOf('-');
+			// the mode is the last part: the cipher's name may hold hyphens of its own (a key size)
+			int separator = parameters.LastIndexOf('-');
 			if (separator < 0)
 			{
 				return;
@@ -149,7 +150,7 @@ namespace Encryption
 			encryption = parameters.Substring(0, separator);
 			if (!Enum.TryParse(parameters.Substring(separator + 1), out mode))
 			{
-				throw new NotSupportedException(string.Format(LookupString(5572), mode));
+				throw new NotSupportedException(string.Format(LookupString(5572), parameters.Substring(separator + 1)));
 			}
 		}
 

@@ -70,11 +70,11 @@ namespace Tlv
             Array.Copy(derData, 2 + index, data, 0, length);
 
             // Bit 0x20 marks a constructed type. Its content is parsed into child nodes, starting
-            // at the first content byte.
+            // at the first content byte and ending with the declared content.
             if ((tag & 0x20) == 0x20)
             {
                 int offset = 2 + index;
-                Decode(derData, ref offset, derData.Length);
+                Decode(derData, ref offset, offset + length);
             }
         }
 

@@ -222,12 +222,12 @@ namespace CyriRio.WebSigner.Client
 		{
 			if (_connectingTask != null)
 			{
-				// wait until connection to session is established
-				await _connectingTask;
+				// wait until connection to session is established; the result is taken from the await,
+				// because OnConnectionLost clears the field when the session has nothing to sign
+				var requests = await _connectingTask;
 
-				// Result does not block here, because the task has already been awaited; the items
-				// are added after the await so the collection changes after connecting.
-				foreach (var req in _connectingTask.Result)
+				// the items are added after the await so the collection changes after connecting.
+				foreach (var req in requests)
 				{
 					_signatureRequests.Add(req);
 				}

@@ -30,8 +30,8 @@ namespace CyriRio.WebSigner.Client.Certificates
         /// </summary>
         internal static CertificateItem[] GetCertificateItems()
         {
-            // Two OrderBy calls are not stable together: the final OrderBy by Name replaces the
-            // usability ranking, so the rank only breaks ties between equal names.
+            // Usable certificates come first by their rank, names order each rank, and Distinct keeps
+            // the best ranked item of a certificate listed twice.
             var result = AllCertificates().Select(c => new CertificateItem(c)).OrderBy(c =>
                 {
                     if (c.CanUse && !c.PrivateKey.PrivateKeyPasswordRequired)
@@ -45,7 +45,7 @@ namespace CyriRio.WebSigner.Client.Certificates
                     }
 
                     return 2;
-                }).Distinct().OrderBy(c => c.Name);
+                }).ThenBy(c => c.Name).Distinct();
 
             return result.ToArray();
         }
