@@ -216,7 +216,7 @@ namespace CyriRio.WebSigner.Tests
             Settings.PfxFiles = new[] { new PfxFile { Path = scope.In("b.pfx"), CertificateThumbprint = "AB" } };
             Settings.Pkcs11Libraries = new[] { scope.In("token.so") };
             string[][] Lists(ClientSettings c) => new[] { c.Folders, c.PemFiles, c.Pkcs11Libraries, c.PfxFiles.Select(p => p.Path + p.CertificateThumbprint).ToArray() };
-            Assert.Equal(Lists(Settings), Lists((ClientSettings)ClientSettings.CreateInstance())); // what the next start reads
+            Assert.Equal(Lists(Settings), Lists(ClientSettings.CreateInstance())); // what the next start reads
 
             var server = NewServer();
             var config = ServerConfig.Load(server);
@@ -229,7 +229,7 @@ namespace CyriRio.WebSigner.Tests
             Uri a = NewServer(), b = NewServer();
             File.WriteAllText(legacy, "[" + LegacyEntry(a, "A1") + "," + LegacyEntry(b, "B2") + "]");
             Assert.Equal("A1", ServerConfig.Load(a).LastSelectedCertificateThumbprint);
-            Assert.True(File.Exists((string)ServerConfig.GetConfigFileName(Key(a))));
+            Assert.True(File.Exists(ServerConfig.GetConfigFileName(Key(a))));
             var left = File.ReadAllText(legacy);
             Assert.True(left.Contains(b.Segments[1].Trim('/')) && !left.Contains(a.Segments[1].Trim('/')));
             Assert.Equal("B2", ServerConfig.Load(b).LastSelectedCertificateThumbprint);

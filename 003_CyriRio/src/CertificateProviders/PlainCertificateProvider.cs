@@ -11,11 +11,7 @@ namespace CertificateProviders
     /// </summary>
     internal class PlainCertificateProvider : ICertificateKeyPair, IRsaKeyProvider
     {
-        /// <summary>
-        /// Stored as object but assigned only from the constructor's X509Certificate2, so the casts
-        /// in the members below always hold.
-        /// </summary>
-        private readonly object certificate;
+        private readonly X509Certificate2 certificate;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="PlainCertificateProvider"/> class.
@@ -27,8 +23,8 @@ namespace CertificateProviders
             ResourceStrings.cif();
             if (certificate == null)
             {
-                // Rejecting null at construction lets every member cast and use the stored
-                // certificate without further checks.
+                // Rejecting null at construction lets every member use the stored certificate
+                // without further checks.
                 throw new ArgumentNullException(ResourceStrings.cis(2108));
             }
 
@@ -62,7 +58,7 @@ namespace CertificateProviders
         /// An RSA object that holds the
         /// private key of this certificate.
         /// </returns>
-        public System.Security.Cryptography.RSA GetPrivateKey(string password = null) => jy.cxg((X509Certificate2)this.certificate, jy.cxf);
+        public System.Security.Cryptography.RSA GetPrivateKey(string password = null) => this.certificate.GetRSAPrivateKey();
 
         /// <summary>
         /// Gets the <see cref="X509Certificate2"/> object that holds the X.509 public key certificate of this
@@ -72,6 +68,6 @@ namespace CertificateProviders
         /// An <see cref="X509Certificate2"/> object that holds the X.509 public key certificate of this
         /// provider.
         /// </value>
-        public X509Certificate2 Certificate => (X509Certificate2)this.certificate;
+        public X509Certificate2 Certificate => this.certificate;
     }
 }

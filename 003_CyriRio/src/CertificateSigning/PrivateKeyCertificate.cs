@@ -18,10 +18,9 @@ namespace CertificateSigning
     internal class PrivateKeyCertificate : ICertificateKeyPair, IRsaKeyProvider
     {
         /// <summary>
-        /// Raw PFX bytes read at construction; GetPrivateKey casts them to byte[] to reopen the
-        /// file with a password.
+        /// Raw PFX bytes read at construction; GetPrivateKey reopens them with a password.
         /// </summary>
-        private readonly object certificateData;
+        private readonly byte[] certificateData;
         private readonly string privateKeyStoreDescription;
         /// <summary>
         /// Lock state is only stored here; nothing in this class reads it when handing out the key.
@@ -34,13 +33,13 @@ namespace CertificateSigning
         /// </summary>
         /// <param name="file">The PFX file.</param>
         /// <returns>The token, or <see langword="null"/>.</returns>
-        public static ICertificateKeyPair TryCreate(object file)
+        public static ICertificateKeyPair TryCreate(FileInfo file)
         {
             // Any failure while reading or parsing the file yields null instead of an exception,
             // so callers can probe many files.
             try
             {
-                return new PrivateKeyCertificate(KeyBuilder.cml(file, KeyBuilder.clt));
+                return new PrivateKeyCertificate(file.FullName);
             }
             catch (Exception)
             {
@@ -52,10 +51,10 @@ namespace CertificateSigning
         /// Writes the public part of the certificate to its key file.
         /// </summary>
         /// <param name="certificate">The certificate to export.</param>
-        public static void ExportCertificate(object certificate)
+        public static void ExportCertificate(X509Certificate2 certificate)
         {
             // Only the public part is exported, so the written file never carries the private key.
-            me.dcd(KeyBuilder.cml(GetKeyFile(KeyBuilder.cml(certificate, KeyBuilder.cmf)), KeyBuilder.clt), md.dcb(certificate, X509ContentType.Cert, md.dca), me.dcc);
+            File.WriteAllBytes(GetKeyFile(certificate.Thumbprint).FullName, certificate.Export(X509ContentType.Cert));
         }
 
         /// <summary>
@@ -63,18 +62,18 @@ namespace CertificateSigning
         /// </summary>
         /// <param name="thumbprint">The certificate thumbprint.</param>
         /// <returns>The key file.</returns>
-        public static FileInfo GetKeyFile(object thumbprint)
+        public static FileInfo GetKeyFile(string thumbprint)
         {
-            DirectoryInfo folder = new DirectoryInfo(ExceptionMessages.cpf(KeyBuilder.cml(FileCertificateStore.GetBaseFolder(), KeyBuilder.clt), ResourceStrings.cis(8338), ExceptionMessages.cpe));
+            DirectoryInfo folder = new DirectoryInfo(Path.Combine(FileCertificateStore.GetBaseFolder().FullName, ResourceStrings.cis(8338)));
             // The folder is created on first use when it does not exist yet.
-            if (!CertificateValidator.cnr(folder, CertificateValidator.cnm))
+            if (!folder.Exists)
             {
-                DisposeHelper.cmy(folder, DisposeHelper.cmt);
+                folder.Create();
             }
 
             // The key file name is derived from the thumbprint, so every certificate has a single
             // fixed location in the folder.
-            return new FileInfo(ExceptionMessages.cpf(KeyBuilder.cml(folder, KeyBuilder.clt), ExceptionMessages.cpf(KeyBuilder.cml(thumbprint, KeyBuilder.cls), ResourceStrings.cis(7362), ExceptionMessages.cpd), ExceptionMessages.cpe));
+            return new FileInfo(Path.Combine(folder.FullName, string.Concat(thumbprint.ToLowerInvariant(), ResourceStrings.cis(7362))));
         }
 
         /// <summary>
@@ -85,7 +84,7 @@ namespace CertificateSigning
         public PrivateKeyCertificate(string fileName)
         {
             ResourceStrings.cif();
-            this.certificateData = ObjectIdParser.crh(fileName, ObjectIdParser.crg);
+            this.certificateData = File.ReadAllBytes(fileName);
             // The PFX is first opened without a password; if that yields no usable private key,
             // the constructor falls back to a public copy cached under the thumbprint of a
             // configured entry whose path matches this file.
@@ -94,10 +93,10 @@ namespace CertificateSigning
             {
                 // Neither source produced a certificate, so the file cannot be offered as a token
                 // at all.
-                throw new CryptographicException(ExceptionMessages.cpf(fileName, ResourceStrings.cis(8354), ExceptionMessages.cpd));
+                throw new CryptographicException(string.Concat(fileName, ResourceStrings.cis(8354)));
             }
 
-            this.privateKeyStoreDescription = gk.con(CyriRio.WebSigner.Client.Properties.Resources.File, ResourceStrings.cis(7486), PathCombiner.cuq(new FileInfo(fileName), PathCombiner.cuk), gk.com);
+            this.privateKeyStoreDescription = string.Concat(CyriRio.WebSigner.Client.Properties.Resources.File, ResourceStrings.cis(7486), new FileInfo(fileName).Name);
         }
 
         /// <summary>
@@ -106,7 +105,7 @@ namespace CertificateSigning
         /// <value>
         /// <para>true</para> if private key password is required to access private key; otherwise <para>false</para>.
         /// </value>
-        public bool PrivateKeyPasswordRequired { get => !CertificateValidator.cnr(this.Certificate, CertificateValidator.cnp); }
+        public bool PrivateKeyPasswordRequired { get => !this.Certificate.HasPrivateKey; }
 
         /// <summary>
         /// Returns a human readable description of how and where the private
@@ -134,7 +133,7 @@ namespace CertificateSigning
             X509Certificate2 certificateWithPrivateKey;
             // The password is checked only when the certificate loaded at construction cannot
             // already reach its private key.
-            if (this.PrivateKeyPasswordRequired && StringValidator.cpm(password, StringValidator.cpk))
+            if (this.PrivateKeyPasswordRequired && string.IsNullOrEmpty(password))
             {
                 throw new ArgumentException(ResourceStrings.cis(7886), ResourceStrings.cis(7972));
             }
@@ -143,7 +142,7 @@ namespace CertificateSigning
             {
                 // A supplied password always reloads the PFX bytes, so the key is unlocked from
                 // the file rather than taken from the certificate loaded at construction.
-                certificateWithPrivateKey = (password != null) ? new X509Certificate2((byte[])this.certificateData, password) : this.Certificate;
+                certificateWithPrivateKey = (password != null) ? new X509Certificate2(this.certificateData, password) : this.Certificate;
             }
             catch (CryptographicException e)
             {
@@ -152,7 +151,7 @@ namespace CertificateSigning
                 throw new UserFriendlyCryptographicException(UserFriendlyCryptographicException.UserFriendlyMessageType.AccessToPrivateKey, e);
             }
 
-            return jy.cxg(certificateWithPrivateKey, jy.cxf);
+            return certificateWithPrivateKey.GetRSAPrivateKey();
         }
 
         /// <summary>
@@ -173,14 +172,14 @@ namespace CertificateSigning
         {
             // Entries are matched by path ignoring case, and the first key file that exists and
             // loads wins.
-            foreach (var entry in ClientSettings.GetInstance().PfxFiles.Where(p => StringMatcher.cnb(p.Path, fileName, StringComparison.InvariantCultureIgnoreCase, StringMatcher.cmz)))
+            foreach (var entry in ClientSettings.GetInstance().PfxFiles.Where(p => string.Equals(p.Path, fileName, StringComparison.InvariantCultureIgnoreCase)))
             {
                 FileInfo keyFile = GetKeyFile(entry.CertificateThumbprint);
-                if (CertificateValidator.cnr(keyFile, CertificateValidator.cnm))
+                if (keyFile.Exists)
                 {
                     try
                     {
-                        return new X509Certificate2(ObjectIdParser.crh(KeyBuilder.cml(keyFile, KeyBuilder.clt), ObjectIdParser.crg));
+                        return new X509Certificate2(File.ReadAllBytes(keyFile.FullName));
                     }
                     catch (Exception)
                     {
@@ -195,10 +194,10 @@ namespace CertificateSigning
         {
             try
             {
-                X509Certificate2 pfxCertificate = new X509Certificate2((byte[])this.certificateData);
+                X509Certificate2 pfxCertificate = new X509Certificate2(this.certificateData);
                 // A certificate without an accessible private key is discarded here so the caller
                 // tries the cached copy instead.
-                return CertificateValidator.cnr(pfxCertificate, CertificateValidator.cnp) ? pfxCertificate : null;
+                return pfxCertificate.HasPrivateKey ? pfxCertificate : null;
             }
             catch (Exception)
             {

@@ -1,6 +1,7 @@
 namespace Configuration
 {
     using System;
+    using System.IO;
     using System.Runtime.Serialization;
     
     /// <summary>
@@ -168,7 +169,7 @@ namespace Configuration
         /// </summary>
         private void Save()
         {
-            CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ClientSettings>((string)ClientSettings.GetSettingsPathObject(), this);
+            CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ClientSettings>(ClientSettings.GetSettingsPath(), this);
         }
         
         private static ClientSettings Load()
@@ -190,7 +191,7 @@ namespace Configuration
         
         private static string GetSettingsPath()
         {
-            return ExceptionMessages.cpf(KeyBuilder.cml(ClientSettings.GetAppDataFolder(), KeyBuilder.clt), Bootstrap2.ResourceStrings.cis(2206), ExceptionMessages.cpe);
+            return Path.Combine(ClientSettings.GetAppDataFolder().FullName, Bootstrap2.ResourceStrings.cis(2206));
         }
         
         /// <summary>
@@ -213,20 +214,15 @@ namespace Configuration
         {
             ClientSettings.syncRoot = new object();
             ClientSettings.saveDisabled = false;
-            ClientSettings.instance = ((ClientSettings)(ClientSettings.CreateInstance()));
+            ClientSettings.instance = ClientSettings.CreateInstance();
         }
         
-        internal static object GetSettingsPathObject()
-        {
-            return ClientSettings.GetSettingsPath();
-        }
-        
-        internal static object GetAppDataFolder()
+        internal static DirectoryInfo GetAppDataFolder()
         {
             return CyriRio.WebSigner.Client.Settings.SettingsStore.EnsureSettingsDirectory();
         }
         
-        internal static object CreateInstance()
+        internal static ClientSettings CreateInstance()
         {
             return ClientSettings.Load();
         }

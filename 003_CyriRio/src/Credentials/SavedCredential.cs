@@ -1,6 +1,7 @@
 namespace Credentials
 {
     using System;
+    using System.IO;
     using System.Linq;
     using System.Runtime.Serialization;
     using CyriRio.WebSigner.Client.Settings;
@@ -23,7 +24,7 @@ namespace Credentials
         /// </summary>
         public void SaveCredential()
         {
-            ErrorReporter.coi(string.Concat((string)Bootstrap2.ResourceStrings.cis(1676), this.UserName, (string)Bootstrap2.ResourceStrings.cis(1746), this.Address), ErrorReporter.cog);
+            Console.WriteLine(string.Concat(Bootstrap2.ResourceStrings.cis(1676), this.UserName, Bootstrap2.ResourceStrings.cis(1746), this.Address));
 
             bool found = false;
             // A missing or unreadable store gives null, which is treated as an empty list so the
@@ -65,7 +66,7 @@ namespace Credentials
         private static string GetStorageKey()
         {
             // Save and lookup both build the key here, so they read and write the same entry.
-            return ExceptionMessages.cpf(KeyBuilder.cml(SettingsStore.EnsureSettingsDirectory(), KeyBuilder.clt), "WebSignerConfig.json", ExceptionMessages.cpe);
+            return Path.Combine(SettingsStore.EnsureSettingsDirectory().FullName, "WebSignerConfig.json");
         }
     }
 }

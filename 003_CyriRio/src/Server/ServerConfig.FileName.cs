@@ -8,9 +8,9 @@ namespace Server
         /// Makes the server's key (its lower-cased authority and path) into a file name: every
         /// character that is not a letter, a digit, '.' or '-' becomes '_'.
         /// </summary>
-        internal static object axs(object serverUrl)
+        internal static string ToFileName(string serverUrl)
         {
-            return new string(((string)serverUrl).Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' ? c : '_').ToArray());
+            return new string(serverUrl.Select(c => char.IsLetterOrDigit(c) || c == '.' || c == '-' ? c : '_').ToArray());
         }
     }
 }

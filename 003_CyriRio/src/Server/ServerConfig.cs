@@ -14,7 +14,7 @@ namespace Server
         
         private static bool saveDisabled;
         
-        private object lastSelectedCertificateThumbprint;
+        private string lastSelectedCertificateThumbprint;
         
         private string serverUrl;
         
@@ -23,18 +23,18 @@ namespace Server
         private string xamlBase64;
 
         /// <summary>
-        /// Returns an unsaved config with an empty ServerUrl when the check on the root URI passes;
-        /// Save skips writing for it.
+        /// Returns an unsaved config with an empty ServerUrl when there is no root URI; Save skips
+        /// writing for it.
         /// </summary>
-        public static ServerConfig Load(object serverAppRootUri)
+        public static ServerConfig Load(Uri serverAppRootUri)
         {
-            if (UriValidator.cpi(((System.Uri)(serverAppRootUri)), null, UriValidator.cpg))
+            if (serverAppRootUri == null)
             {
                 return new ServerConfig(string.Empty);
             }
             // The root URI is reduced to a key string that names the per-server file and matches
             // ServerUrl in the shared file.
-            string url = KeyBuilder.cml(ExceptionMessages.cpf(KeyBuilder.cml(serverAppRootUri, KeyBuilder.cmj), KeyBuilder.cml(serverAppRootUri, KeyBuilder.cmk), ExceptionMessages.cpd), KeyBuilder.cls);
+            string url = string.Concat(serverAppRootUri.Authority, serverAppRootUri.AbsolutePath).ToLowerInvariant();
             ServerConfig result;
             lock (ServerConfig.syncRoot)
             {
@@ -69,15 +69,15 @@ namespace Server
         {
             get
             {
-                return ((string)(this.lastSelectedCertificateThumbprint));
+                return this.lastSelectedCertificateThumbprint;
             }
             set
             {
                 lock (ServerConfig.syncRoot)
                 {
-                    // Setter runs only when the fx.cmo check passes, so repeating the same value
-                    // does not save again.
-                    if (fx.cmo(((string)(this.lastSelectedCertificateThumbprint)), value, fx.cmn))
+                    // Saves only when the value changes, so repeating the same value does not save
+                    // again.
+                    if (this.lastSelectedCertificateThumbprint != value)
                     {
                         this.lastSelectedCertificateThumbprint = value;
                         if (ServerConfig.saveDisabled == false)
@@ -98,7 +98,7 @@ namespace Server
             {
                 if (this.LogoBase64 != null)
                 {
-                    return ObjectIdParser.crh(this.LogoBase64, ObjectIdParser.cre);
+                    return Convert.FromBase64String(this.LogoBase64);
                 }
                 return null;
             }
@@ -108,8 +108,8 @@ namespace Server
                 {
                     // Encoded before comparing, so the check is made against the stored string and
                     // not the byte array.
-                    string encoded = value == null ? null : hn.crd(value, hn.crc);
-                    if (fx.cmo(encoded, this.LogoBase64, fx.cmn))
+                    string encoded = value == null ? null : Convert.ToBase64String(value);
+                    if (encoded != this.LogoBase64)
                     {
                         this.LogoBase64 = encoded;
                         if (ServerConfig.saveDisabled == false)
@@ -153,11 +153,11 @@ namespace Server
         
         private void Save()
         {
-            // Skips the write when the StringValidator check on ServerUrl fails, as it does for
-            // the empty-URL config from Load.
-            if (StringValidator.cpm(this.ServerUrl, StringValidator.cpj) == false)
+            // Skips the write when ServerUrl is empty or white space, as it is for the empty-URL
+            // config from Load.
+            if (string.IsNullOrWhiteSpace(this.ServerUrl) == false)
             {
-                CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig>((string)ServerConfig.GetConfigFileName(this.ServerUrl), this);
+                CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig>(ServerConfig.GetConfigFileName(this.ServerUrl), this);
             }
         }
         
@@ -165,10 +165,9 @@ namespace Server
         /// Reads the per-server file first; if it is missing, migrates the matching entry from the
         /// shared legacy file.
         /// </summary>
-        private static ServerConfig LoadOrCreate(object serverUrl)
+        private static ServerConfig LoadOrCreate(string url)
         {
-            string url = (string)serverUrl;
-            string path = ((string)(ServerConfig.GetConfigFileName(url)));
+            string path = ServerConfig.GetConfigFileName(url);
             ServerConfig config = CyriRio.WebSigner.Client.Settings.SettingsStore.ReadSettingsFile<ServerConfig>(path, ref ServerConfig.saveDisabled);
             if (config != null)
             {
@@ -176,7 +175,7 @@ namespace Server
             }
             // The legacy file path is built from the per-server file's location, not from the
             // app-data folder directly.
-            string legacyPath = ExceptionMessages.cpf(KeyBuilder.cml(it.cud(it.cud(new FileInfo(path), it.cua), it.cub), KeyBuilder.clt), ((string)(ServerConfig.GetResourceString(2268))), ExceptionMessages.cpe);
+            string legacyPath = Path.Combine(new FileInfo(path).Directory.FullName, ServerConfig.GetResourceString(2268));
             ServerConfig[] legacyConfigs = CyriRio.WebSigner.Client.Settings.SettingsStore.ReadSettingsFile<ServerConfig[]>(legacyPath, ref ServerConfig.saveDisabled);
             if (legacyConfigs == null)
             {
@@ -184,9 +183,9 @@ namespace Server
             }
             else
             {
-                // Only the first entry whose ServerUrl passes the fx.cmo check is migrated; any
-                // other matches stay in the shared file.
-                config = legacyConfigs.FirstOrDefault(candidate => fx.cmo(candidate.ServerUrl, url, fx.cmm));
+                // Only the first entry whose ServerUrl equals the key is migrated; any other
+                // matches stay in the shared file.
+                config = legacyConfigs.FirstOrDefault(candidate => candidate.ServerUrl == url);
             }
             if (config == null)
             {
@@ -205,21 +204,21 @@ namespace Server
             {
                 if (remaining.Count == 0)
                 {
-                    // Once the last entry has moved out, the legacy file is passed to
-                    // ErrorReporter.coi instead of being rewritten empty.
-                    ErrorReporter.coi(legacyPath, ErrorReporter.coh);
+                    // Once the last entry has moved out, the legacy file is deleted instead of
+                    // being rewritten empty.
+                    File.Delete(legacyPath);
                 }
                 else
                 {
-                    CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig[]>(legacyPath, ((ServerConfig[])(ServerConfig.ToArrayObject(remaining))));
+                    CyriRio.WebSigner.Client.Settings.SettingsStore.SaveSettingsFile<ServerConfig[]>(legacyPath, remaining.ToArray());
                 }
             }
             return config;
         }
         
-        private static string GetConfigFilePath(object serverUrl)
+        private static string GetConfigFilePath(string serverUrl)
         {
-            return ExceptionMessages.cpf(KeyBuilder.cml(CyriRio.WebSigner.Client.Settings.SettingsStore.EnsureSettingsDirectory(), KeyBuilder.clt), ExceptionMessages.cpf(((string)(ServerConfig.GetUrlObject(serverUrl))), ((string)(ServerConfig.GetResourceString(2298))), ExceptionMessages.cpd), ExceptionMessages.cpe);
+            return Path.Combine(CyriRio.WebSigner.Client.Settings.SettingsStore.EnsureSettingsDirectory().FullName, string.Concat(ServerConfig.ToFileName(serverUrl), ServerConfig.GetResourceString(2298)));
         }
         
         static ServerConfig()
@@ -228,24 +227,14 @@ namespace Server
             ServerConfig.saveDisabled = false;
         }
 
-        internal static object GetConfigFileName(object serverUrl)
+        internal static string GetConfigFileName(string serverUrl)
         {
             return ServerConfig.GetConfigFilePath(serverUrl);
         }
 
-        internal static object GetResourceString(int id)
+        internal static string GetResourceString(int id)
         {
             return Bootstrap2.ResourceStrings.cis(id);
-        }
-
-        internal static object ToArrayObject(object list)
-        {
-            return ((System.Collections.Generic.List<ServerConfig>)list).ToArray();
-        }
-
-        internal static object GetUrlObject(object serverUrl)
-        {
-            return ServerConfig.axs(serverUrl);
         }
     }
 }
