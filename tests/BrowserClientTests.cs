@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using Certificates2;
 using CertificateStores;
 using Configuration;
 using CyriRio.WebSigner.Client;

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using Certificates2;
 using CertificateSigning;
 using Configuration;
 using CyriRio.WebSigner.Client;

@@ -36,7 +36,7 @@ namespace CyriRio.WebSigner.Tests
         {
             using (var rsa = RSA.Create(2048))
             {
-                Assert.Equal(rsa.ExportRSAPrivateKey(), new ag.ee.ef(rsa.ExportPkcs8PrivateKey()).PrivateKey);
+                Assert.Equal(rsa.ExportRSAPrivateKey(), new Certificates.PrivateKeyInfo(rsa.ExportPkcs8PrivateKey()).PrivateKey);
             }
         }
 
@@ -46,17 +46,17 @@ namespace CyriRio.WebSigner.Tests
             using (var rsa = RSA.Create(2048))
             {
                 var parameters = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, System.Security.Cryptography.HashAlgorithmName.SHA256, 2048);
-                var info = new ag.ee.eg(rsa.ExportEncryptedPkcs8PrivateKey("secret", parameters));
+                var info = new Certificates.EncryptedPrivateKeyInfo(rsa.ExportEncryptedPkcs8PrivateKey("secret", parameters));
 
                 Assert.Equal(2048, info.IterationCount);
-                Assert.Equal(16, info.bzo().Length);
-                Assert.NotEmpty(info.bzq());
-                Assert.NotEmpty(info.bzm());
+                Assert.Equal(16, info.Iv.Length);
+                Assert.NotEmpty(info.Salt);
+                Assert.NotEmpty(info.EncryptedData);
                 // the names are object identifiers, written with the hidden separator string
                 var dot = Bootstrap2.ResourceStrings.GetString(5268);
-                Assert.Equal(string.Join(dot, "2.16.840.1.101.3.4.1.42".Split('.')), info.bzk());
-                Assert.Equal(string.Join(dot, "1.2.840.113549.1.5.12".Split('.')), info.bzg());
-                Assert.Equal(string.Join(dot, "1.2.840.113549.2.9".Split('.')), info.bzi());
+                Assert.Equal(string.Join(dot, "2.16.840.1.101.3.4.1.42".Split('.')), info.Cipher);
+                Assert.Equal(string.Join(dot, "1.2.840.113549.1.5.12".Split('.')), info.KeyDerivation);
+                Assert.Equal(string.Join(dot, "1.2.840.113549.2.9".Split('.')), info.Prf);
             }
         }
     }

@@ -14,7 +14,7 @@ using Xunit;
 namespace CyriRio.WebSigner.Tests
 {
     /// <summary>
-    /// The session jobs, through ClientViewModel and App.Caching.SignatureSessionClient against the server stand-in.
+    /// The session jobs, through ClientViewModel and App.Sessions.SignatureSessionClient against the server stand-in.
     /// </summary>
     public class SessionTests
     {
@@ -188,7 +188,7 @@ namespace CyriRio.WebSigner.Tests
             }
             finally
             {
-                settings.PfxFiles = new Certificates2.PfxFile[0];
+                settings.PfxFiles = new Configuration.PfxFile[0];
             }
         }
 
@@ -219,7 +219,7 @@ namespace CyriRio.WebSigner.Tests
                 try
                 {
                     Environment.SetEnvironmentVariable("PATH", string.Empty);
-                    Assert.Equal(i.FolderKind.NoBrowser, ClientUtil.GetBrowserOpenerState());
+                    Assert.Equal(PlatformSupport.PlatformKind.NoBrowser, ClientUtil.GetBrowserOpenerState());
                 }
                 finally
                 {

@@ -63,65 +63,61 @@ namespace Asn1Encoding
             return node;
         }
 
-        public static TlvNode EncodeObjectId(object data)
+        public static TlvNode EncodeObjectId(string data)
         {
             if (data == null)
                 throw new ArgumentNullException(LookupString(5174));
 
-            return new TlvNode(CryptoConfig.EncodeOID((string)data));
+            return new TlvNode(CryptoConfig.EncodeOID(data));
         }
 
-        public static TlvNode EncodeBytes(object data)
+        public static TlvNode EncodeBytes(byte[] bytes)
         {
-            if (data == null)
+            if (bytes == null)
                 throw new ArgumentNullException(LookupString(5184));
-
-            var s = (byte[])data;
 
             // A leading byte of 0x80 or more would make the integer negative, so a zero byte is
             // put in front.
-            if (s[0] >= 128)
+            if (bytes[0] >= 128)
             {
-                var length = s.Length + 1;
+                var length = bytes.Length + 1;
                 var padded = new byte[length];
-                Array.Copy(s, 0, padded, 1, length - 1);
-                s = padded;
+                Array.Copy(bytes, 0, padded, 1, length - 1);
+                bytes = padded;
             }
 
-            return new TlvNode((byte)0x02, s);
+            return new TlvNode((byte)0x02, bytes);
         }
 
-        public static int DecodeInteger(object data)
+        public static int DecodeInteger(TlvNode node)
         {
-            if (data == null)
+            if (node == null)
                 throw new ArgumentNullException(LookupString(5194));
-
-            var a = (TlvNode)data;
 
             // Only the tag is checked; the content length is not, so more than four content bytes
             // shift earlier bytes out of the int.
-            if (a.Tag != 0x02)
+            if (node.Tag != 0x02)
             {
                 throw new FormatException(LookupString(5206));
             }
 
             var i = 0;
-            for (var j = 0; j < a.Content.Length; j++)
+            for (var j = 0; j < node.Content.Length; j++)
             {
                 // Bytes are read big-endian and unsigned, so content 0x01 0x00 gives 256 and a
                 // leading 0xFF is not treated as negative.
-                i = (i << 8) + a.Content[j];
+                i = (i << 8) + node.Content[j];
             }
 
             return i;
         }
 
-        public static string DecodeObjectId(object data)
+        public static string DecodeObjectId(TlvNode node)
         {
-            if (data == null)
+            if (node == null)
                 throw new ArgumentNullException(LookupString(5194));
 
-            var s = ((TlvNode)data).Content;
+            var s = node.Content;
             var oid = new StringBuilder();
 
             // The first content byte packs the first two arcs as first * 40 + second; 0x2A (42)
@@ -157,12 +153,12 @@ namespace Asn1Encoding
             return oid.ToString();
         }
 
-        public static DateTime DecodeUtcTime(object data)
+        public static DateTime DecodeUtcTime(TlvNode node)
         {
-            if (data == null)
+            if (node == null)
                 throw new ArgumentNullException(LookupString(5274));
 
-            var raw = Encoding.ASCII.GetString(((TlvNode)data).Content);
+            var raw = Encoding.ASCII.GetString(node.Content);
             string format = null;
 
             switch (raw.Length)

@@ -26,9 +26,7 @@ namespace CertificateAdapters
         {
             get
             {
-                // The cast assumes every key pair passed in also implements IRsaKeyProvider; any
-                // other type makes this throw InvalidCastException.
-                return ((IRsaKeyProvider)this.rsaCertificateProvider).PrivateKeyPasswordRequired;
+                return this.rsaCertificateProvider.PrivateKeyPasswordRequired;
             }
         }
 
@@ -36,7 +34,7 @@ namespace CertificateAdapters
         {
             get
             {
-                return ((IRsaKeyProvider)this.rsaCertificateProvider).PrivateKeyStoreDescription;
+                return this.rsaCertificateProvider.PrivateKeyStoreDescription;
             }
         }
 
@@ -44,7 +42,7 @@ namespace CertificateAdapters
         {
             // Each call builds a new ProtectedPrivateKey over the same key pair, and nothing is
             // cached between calls.
-            return new ProtectedPrivateKey((IRsaKeyProvider)this.rsaCertificateProvider);
+            return new ProtectedPrivateKey(this.rsaCertificateProvider);
         }
     }
 }

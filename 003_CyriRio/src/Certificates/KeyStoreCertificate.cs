@@ -8,7 +8,6 @@ using Tlv;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Encryption;
-using ag.ee;
 using ao;
 
 namespace Certificates
@@ -25,10 +24,8 @@ namespace Certificates
         /// file itself as a combined file. Any failure while loading or reading the key is
         /// swallowed, so callers only see null.
         /// </summary>
-        public static KeyStoreCertificate Open(object file)
+        public static KeyStoreCertificate Open(FileInfo keyFile)
         {
-            var keyFile = (FileInfo)file;
-
             KeyStoreCertificate result = null;
             if (keyFile.Extension.EndsWith(ResourceStrings.cis(92), StringComparison.InvariantCultureIgnoreCase))
                 result = LoadFromDirectory(keyFile);
@@ -39,7 +36,7 @@ namespace Certificates
                 var candidate = new KeyStoreCertificate(keyFile.FullName);
                 // A key that needs no password is accepted only when it actually decodes to an RSA
                 // key here.
-                if (candidate.HasEncryptedKeyMarker() && (candidate.PrivateKeyPasswordRequired || candidate.GetPrivateKey(null) != null))
+                if (candidate.HasPrivateKeySection() && (candidate.PrivateKeyPasswordRequired || candidate.GetPrivateKey(null) != null))
                     return candidate;
             }
             catch {
@@ -61,7 +58,7 @@ namespace Certificates
                 try
                 {
                     var candidate = new KeyStoreCertificate(certificateFile.FullName, keyFile.FullName);
-                    if (candidate.HasEncryptedKeyMarker() && (candidate.PrivateKeyPasswordRequired || candidate.GetPrivateKey(null) != null))
+                    if (candidate.HasPrivateKeySection() && (candidate.PrivateKeyPasswordRequired || candidate.GetPrivateKey(null) != null))
                         return candidate;
                 }
                 catch { }
@@ -84,7 +81,7 @@ namespace Certificates
             this.keyContent = File.ReadAllText(keyPath);
         }
 
-        public bool HasEncryptedKeyMarker()
+        public bool HasPrivateKeySection()
         {
             // True when any of the three begin/end section pairs is fully present.
             return (keyContent.Contains(ResourceStrings.cis(7494)) && keyContent.Contains(ResourceStrings.cis(7552))) ||
@@ -121,29 +118,29 @@ namespace Certificates
         /// Returns null when no known key section is present. The first branch needs no password;
         /// the third needs one only when PrivateKeyPasswordRequired holds.
         /// </summary>
-        public RSA GetPrivateKey(string Password = null)
+        public RSA GetPrivateKey(string password = null)
         {
             // Checked before the branches so an encrypted key never reaches decryption with a null
             // or empty password.
-            if (PrivateKeyPasswordRequired && string.IsNullOrEmpty(Password))
+            if (PrivateKeyPasswordRequired && string.IsNullOrEmpty(password))
                 throw new ArgumentException(ResourceStrings.cis(7886), ResourceStrings.cis(7972));
 
             RSAParameters parameters;
 
             if (keyContent.Contains(ResourceStrings.cis(7494)) && keyContent.Contains(ResourceStrings.cis(7552)))
             {
-                parameters = DecodeRsaParameters(new ef(DecodeSection(ResourceStrings.cis(7494), ResourceStrings.cis(7552))).PrivateKey);
+                parameters = DecodeRsaParameters(new PrivateKeyInfo(DecodeSection(ResourceStrings.cis(7494), ResourceStrings.cis(7552))).PrivateKey);
             }
             else if (keyContent.Contains(ResourceStrings.cis(7606)) && keyContent.Contains(ResourceStrings.cis(7684)))
             {
-                var encrypted = new eg(DecodeSection(ResourceStrings.cis(7606), ResourceStrings.cis(7684)));
-                var decrypted = new EncryptedPayloadDecryptor().DecryptAes(encrypted.bzm(), Password, EncryptedPayloadDecryptor.MapAlgorithmName(encrypted.bzk()),
-                    encrypted.bzo(), encrypted.bzq(), encrypted.bzg(), encrypted.IterationCount, encrypted.bzi());
-                parameters = DecodeRsaParameters(new ef(decrypted).PrivateKey);
+                var encrypted = new EncryptedPrivateKeyInfo(DecodeSection(ResourceStrings.cis(7606), ResourceStrings.cis(7684)));
+                var decrypted = new EncryptedPayloadDecryptor().Decrypt(encrypted.EncryptedData, password, EncryptedPayloadDecryptor.MapAlgorithmName(encrypted.Cipher),
+                    encrypted.Iv, encrypted.Salt, encrypted.KeyDerivation, encrypted.IterationCount, encrypted.Prf);
+                parameters = DecodeRsaParameters(new PrivateKeyInfo(decrypted).PrivateKey);
             }
             else if (keyContent.Contains(ResourceStrings.cis(7758)) && keyContent.Contains(ResourceStrings.cis(7824)))
             {
-                parameters = ReadProtectedKeyParameters(Password);
+                parameters = ReadProtectedKeyParameters(password);
             }
             else
             {
@@ -193,8 +190,7 @@ namespace Certificates
             // Strips the two separator strings around the Base64 body before decoding; any other
             // stray character makes FromBase64String throw FormatException.
             var base64 = ExtractInner(begin, end).Replace(ResourceStrings.cis(5522), "").Replace(ResourceStrings.cis(5528), "").Trim();
-            var bytes = Convert.FromBase64String(base64);
-            return bytes;
+            return Convert.FromBase64String(base64);
         }
 
         private RSAParameters ReadProtectedKeyParameters(string password)

@@ -1,14 +1,14 @@
 using Asn1Encoding;
 using Tlv;
 
-namespace ag.ee
+namespace Certificates
 {
     /// <summary>
     /// PKCS#8 PrivateKeyInfo: SEQUENCE { version, AlgorithmIdentifier, OCTET STRING privateKey }.
     /// </summary>
-    internal class ef
+    internal class PrivateKeyInfo
     {
-        public ef(byte[] der)
+        public PrivateKeyInfo(byte[] der)
         {
             // The third child holds the inner (RSA) private key.
             PrivateKey = new TlvNode(der).GetChild(2).Content;
@@ -22,7 +22,7 @@ namespace ag.ee
     /// SEQUENCE { kdf OID, SEQUENCE { salt, iterationCount, [keyLength], [prf] } },
     /// SEQUENCE { cipher OID, iv } } }, OCTET STRING encryptedData }.
     /// </summary>
-    internal class eg
+    internal class EncryptedPrivateKeyInfo
     {
         private readonly byte[] encryptedData;
         private readonly string cipher;
@@ -31,7 +31,7 @@ namespace ag.ee
         private readonly string keyDerivation;
         private readonly string prf;
 
-        public eg(byte[] der)
+        public EncryptedPrivateKeyInfo(byte[] der)
         {
             var root = new TlvNode(der);
             var pbes2Parameters = root.GetChild(0).GetChild(1);
@@ -59,19 +59,19 @@ namespace ag.ee
 
         public int IterationCount { get; }
 
-        public byte[] bzm() => encryptedData;
+        public byte[] EncryptedData => encryptedData;
 
-        public string bzk() => cipher;
+        public string Cipher => cipher;
 
-        public byte[] bzo() => iv;
+        public byte[] Iv => iv;
 
-        public byte[] bzq() => salt;
+        public byte[] Salt => salt;
 
-        public string bzg() => keyDerivation;
+        public string KeyDerivation => keyDerivation;
 
         /// <summary>
         /// The PRF of the key derivation, or null when the default is meant.
         /// </summary>
-        public string bzi() => prf;
+        public string Prf => prf;
     }
 }

@@ -25,13 +25,13 @@ namespace Configuration
         
         private System.Nullable<System.DateTime> lastPkcs11LibrariesAutoScan;
         
-        private object pkcs11Libraries;
+        private string[] pkcs11Libraries;
         
-        private object folders;
+        private string[] folders;
         
-        private object pfxFiles;
+        private PfxFile[] pfxFiles;
         
-        private object pemFiles;
+        private string[] pemFiles;
         
         /// <summary>
         /// Built once in the static constructor, so the first touch of the type reads the settings
@@ -74,7 +74,7 @@ namespace Configuration
         {
             get
             {
-                return ((string[])(this.pkcs11Libraries));
+                return this.pkcs11Libraries;
             }
             set
             {
@@ -99,7 +99,7 @@ namespace Configuration
         {
             get
             {
-                return ((string[])(this.folders));
+                return this.folders;
             }
             set
             {
@@ -118,11 +118,11 @@ namespace Configuration
         }
         
         [DataMember(Name="PfxFiles")]
-        public Certificates2.PfxFile[] PfxFiles
+        public PfxFile[] PfxFiles
         {
             get
             {
-                return ((Certificates2.PfxFile[])(this.pfxFiles));
+                return this.pfxFiles;
             }
             set
             {
@@ -145,7 +145,7 @@ namespace Configuration
         {
             get
             {
-                return ((string[])(this.pemFiles));
+                return this.pemFiles;
             }
             set
             {
@@ -202,7 +202,7 @@ namespace Configuration
         {
             this.pkcs11Libraries = new string[0];
             this.folders = new string[0];
-            this.pfxFiles = new Certificates2.PfxFile[0];
+            this.pfxFiles = new PfxFile[0];
             this.pemFiles = new string[0];
         }
         

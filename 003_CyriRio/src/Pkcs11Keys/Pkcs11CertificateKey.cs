@@ -34,13 +34,13 @@ namespace Pkcs11Keys
         /// </summary>
         public string PrivateKeyStoreDescription { get; }
 
-        private readonly object _stranger;
+        private readonly Pkcs11LibraryLocator _libraryLocator;
         private readonly ulong _privateKeySlotId;
         private readonly byte[] _privateKeyObjectId;
 
         public Pkcs11CertificateKey(Pkcs11LibraryLocator libraryLocator, Net.Pkcs11Interop.HighLevelAPI.ISession session, Net.Pkcs11Interop.HighLevelAPI.IObjectHandle certificateObject, string tokenLabel)
         {
-            _stranger = libraryLocator;
+            _libraryLocator = libraryLocator;
             // Keeps the slot id rather than the session, because GetPrivateKey opens its own
             // session and this one may already be closed by then.
             _privateKeySlotId = session.GetSessionInfo().SlotId;
@@ -74,11 +74,9 @@ namespace Pkcs11Keys
 
         public RSA GetPrivateKey(string privateKeyPassword = null)
         {
-            var libraryLocator = (Pkcs11LibraryLocator)_stranger;
-
             // The key size comes from the certificate's public key, so the token key must match
             // the certificate.
-            return new Pkcs11RsaKey(Certificate.GetRSAPublicKey().KeySize, libraryLocator, _privateKeySlotId, _privateKeyObjectId, privateKeyPassword);
+            return new Pkcs11RsaKey(Certificate.GetRSAPublicKey().KeySize, _libraryLocator, _privateKeySlotId, _privateKeyObjectId, privateKeyPassword);
         }
     }
 }

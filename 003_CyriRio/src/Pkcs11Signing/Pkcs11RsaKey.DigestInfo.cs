@@ -15,7 +15,7 @@ namespace Pkcs11Signing
         /// The PKCS#1 DigestInfo of the hash, which CKM_RSA_PKCS signs; null for an algorithm it
         /// does not know.
         /// </summary>
-        private static byte[] SignHash(byte[] hash, HashAlgorithmName hashAlgorithm)
+        private static byte[] GetDigestInfo(byte[] hash, HashAlgorithmName hashAlgorithm)
         {
             byte[] prefix;
             if (hashAlgorithm == HashAlgorithmName.MD5)

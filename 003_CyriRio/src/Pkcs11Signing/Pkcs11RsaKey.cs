@@ -124,9 +124,9 @@ namespace Pkcs11Signing
 
                 if (padding == RSASignaturePadding.Pkcs1)
                 {
-                    // Calls the two-argument SignHash (the DigestInfo), whose result is checked for null
-                    // before it is used as the data signed by CKM_RSA_PKCS.
-                    output = SignHash(hash, hashAlgorithm);
+                    // The DigestInfo of the hash is checked for null before it is used as the data
+                    // signed by CKM_RSA_PKCS.
+                    output = GetDigestInfo(hash, hashAlgorithm);
 
                     if (output == null)
                     {
@@ -143,9 +143,7 @@ namespace Pkcs11Signing
                     throw new NotSupportedException($"Informasi hendak ditandatangani belum dihashkan. Ini bukan dokumen atau dokumen terlalu besar. {nameof(RSASignaturePadding)} bernilai {padding}.");
                 }
 
-                var signature = _session.Sign(mechanism, _privateKeyObject, output);
-
-                return signature;
+                return _session.Sign(mechanism, _privateKeyObject, output);
             }
             finally
             {

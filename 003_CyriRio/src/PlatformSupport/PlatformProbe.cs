@@ -3,18 +3,17 @@ using System.Runtime.InteropServices;
 using CyriRio.WebSigner;
 using CyriRio.WebSigner.Client;
 using CyriRio.WebSigner.Client.UI;
-using i;
 
 namespace PlatformSupport
 {
   internal abstract class PlatformProbe
   {
-    public static FolderKind DetectPlatform()
+    public static PlatformKind DetectPlatform()
     {
       // Checks run in this order and the first match wins.
-      if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return FolderKind.Windows;
-      if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) return FolderKind.Linux;
-      if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return FolderKind.Mac;
+      if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return PlatformKind.Windows;
+      if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) return PlatformKind.Linux;
+      if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return PlatformKind.Mac;
       // Any system other than Windows, Linux or macOS is rejected, with its description in the
       // message.
       throw new PlatformNotSupportedException(string.Format(CyriRio.WebSigner.Client.Properties.Resources.OperatingSystemNotSupported,

@@ -191,8 +191,7 @@ namespace Server
             {
                 // Nothing to migrate: a new config is returned without saving, so no file is
                 // created until a setter saves it.
-                config = new ServerConfig(url);
-                return config;
+                return new ServerConfig(url);
             }
             // The per-server file is written before the legacy file is touched, so an interruption
             // leaves the entry in at least one place.

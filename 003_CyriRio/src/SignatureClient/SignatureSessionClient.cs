@@ -24,12 +24,10 @@ namespace SignatureClient
 
         public async Task<SignatureSessionRequest> ConnectToSession(SignatureSessionConnection connection)
         {
-            SignatureSessionRequest signatureSessionRequest = null;
             // Two-second pause before every connection yields the same two sample documents.
             await Task.Delay(2000);
 
-            signatureSessionRequest = new DefaultSessionRequest(_serverAppRootUri);
-            return signatureSessionRequest;
+            return new DefaultSessionRequest(_serverAppRootUri);
         }
 
         public async Task<bool> EndSession(SignatureSessionResponse signatureSessionResponse)

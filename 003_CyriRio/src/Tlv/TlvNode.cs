@@ -417,7 +417,7 @@ namespace Tlv
             {
                 // A negative index makes ArrayList throw ArgumentOutOfRangeException, which is
                 // caught below and turned into null.
-                if (children == null || index >= (int)children.Count)
+                if (children == null || index >= children.Count)
                 {
                     return null;
                 }
@@ -441,7 +441,7 @@ namespace Tlv
             {
                 // Same range handling as GetChild: any out-of-range index yields null, and so does
                 // a tag mismatch.
-                if (children == null || index >= (int)children.Count)
+                if (children == null || index >= children.Count)
                 {
                     return null;
                 }

@@ -9,7 +9,6 @@ using CyriRio.WebSigner.Client.Pkcs11;
 using CyriRio.WebSigner.Client.Properties;
 using CyriRio.WebSigner.Client.UI;
 using Certificates;
-using Certificates2;
 using CertificateSigning;
 using CertificateStores;
 using Configuration;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using i;
 using PlatformSupport;
 
 namespace CyriRio.WebSigner.Client
@@ -13,25 +12,25 @@ namespace CyriRio.WebSigner.Client
         /// Tells whether this platform has a program that opens a URL in the browser: OK when it
         /// has one, NoBrowser when it has none, Error when the look-up failed.
         /// </summary>
-        internal static FolderKind GetBrowserOpenerState()
+        internal static PlatformKind GetBrowserOpenerState()
         {
             try
             {
                 var opener = GetBrowserOpener(PlatformProbe.DetectPlatform());
                 if (opener == null)
                 {
-                    return FolderKind.OK;
+                    return PlatformKind.OK;
                 }
 
                 var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
                 return path.Split(Path.PathSeparator).Any(d => d.Length > 0 && File.Exists(Path.Combine(d, opener)))
-                    ? FolderKind.OK
-                    : FolderKind.NoBrowser;
+                    ? PlatformKind.OK
+                    : PlatformKind.NoBrowser;
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
-                return FolderKind.Error;
+                return PlatformKind.Error;
             }
         }
 
@@ -54,13 +53,13 @@ namespace CyriRio.WebSigner.Client
         /// <summary>
         /// The program that opens a URL; null where the shell opens it itself.
         /// </summary>
-        private static string GetBrowserOpener(FolderKind platform)
+        private static string GetBrowserOpener(PlatformKind platform)
         {
             switch (platform)
             {
-                case FolderKind.Linux:
+                case PlatformKind.Linux:
                     return "xdg-open";
-                case FolderKind.Mac:
+                case PlatformKind.Mac:
                     return "open";
                 default:
                     return null;

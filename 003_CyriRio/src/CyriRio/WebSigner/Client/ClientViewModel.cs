@@ -711,7 +711,7 @@ namespace CyriRio.WebSigner.Client
 				// type; every other id connects to the real server.
 				if (sessionId?.ToLowerInvariant() != "mockup")
 				{
-					_service = new global::App.Caching.SignatureSessionClient(serverAppRootUri, this.RequestCredentials);
+					_service = new global::App.Sessions.SignatureSessionClient(serverAppRootUri, this.RequestCredentials);
 				}
 				else
 				{

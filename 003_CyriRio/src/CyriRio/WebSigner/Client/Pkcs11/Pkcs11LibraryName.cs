@@ -50,7 +50,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
             return SearchPaths;
         }
 
-        internal static i.FolderKind GetCurrentPlatform()
+        internal static PlatformKind GetCurrentPlatform()
         {
             return PlatformProbe.DetectPlatform();
         }
@@ -61,15 +61,15 @@ namespace CyriRio.WebSigner.Client.Pkcs11
         /// </summary>
         internal static string[] GetPlatformLibraryNames()
         {
-            i.FolderKind platform = GetCurrentPlatform();
+            PlatformKind platform = GetCurrentPlatform();
 
-            if (platform == i.FolderKind.Windows)
+            if (platform == PlatformKind.Windows)
                 return new string[] { @".dll" };
 
-            if (platform == i.FolderKind.Mac)
+            if (platform == PlatformKind.Mac)
                 return new string[] { @".dylib", @".so" };
 
-            if (platform == i.FolderKind.Linux)
+            if (platform == PlatformKind.Linux)
                 return new string[] { @".so" };
 
             throw new PlatformNotSupportedException();
@@ -90,14 +90,14 @@ namespace CyriRio.WebSigner.Client.Pkcs11
 
                 // Full paths come after the bare names, so bare-name entries are yielded first on
                 // every platform.
-                i.FolderKind platform = GetCurrentPlatform();
+                PlatformKind platform = GetCurrentPlatform();
 
-                if (platform == i.FolderKind.Windows)
+                if (platform == PlatformKind.Windows)
                 {
                     yield return new Pkcs11LibraryName(new FileInfo(@"C:\Windows\System32\opensc-pkcs11.dll"));
                     yield return new Pkcs11LibraryName(new FileInfo(@"C:\Windows\SysWOW64\opensc-pkcs11.dll"));
                 }
-                else if (platform == i.FolderKind.Mac)
+                else if (platform == PlatformKind.Mac)
                 {
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/pkcs11/opensc-pkcs11.dylib"));
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/libp11proxy.dylib"));
@@ -105,7 +105,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/libp11proxy.so"));
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/context/ycspkcs11.dylib"));
                 }
-                else if (platform == i.FolderKind.Linux)
+                else if (platform == PlatformKind.Linux)
                 {
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/pkcs11/opensc-pkcs11.so"));
                     yield return new Pkcs11LibraryName(new FileInfo(@"/usr/lib/libp11proxy.so"));
@@ -121,16 +121,16 @@ namespace CyriRio.WebSigner.Client.Pkcs11
         {
             get
             {
-                i.FolderKind platform = GetCurrentPlatform();
+                PlatformKind platform = GetCurrentPlatform();
 
-                if (platform == i.FolderKind.Windows)
+                if (platform == PlatformKind.Windows)
                 {
                     yield return new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
                     yield return new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.System));
                     yield return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SysWOW64"));
                     yield return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "pkcs11", "lib"));
                 }
-                else if (platform == i.FolderKind.Mac || platform == i.FolderKind.Linux)
+                else if (platform == PlatformKind.Mac || platform == PlatformKind.Linux)
                 {
                     yield return new DirectoryInfo(@"/usr/lib");
                     yield return new DirectoryInfo(@"/usr/lib64");
@@ -177,21 +177,21 @@ namespace CyriRio.WebSigner.Client.Pkcs11
         /// </summary>
         private Pkcs11LibraryName(string windowsName, string osxName, string linuxName)
         {
-            i.FolderKind platform = GetCurrentPlatform();
+            PlatformKind platform = GetCurrentPlatform();
 
-            if (platform == i.FolderKind.Windows)
+            if (platform == PlatformKind.Windows)
             {
                 _libName = windowsName;
                 return;
             }
 
-            if (platform == i.FolderKind.Mac)
+            if (platform == PlatformKind.Mac)
             {
                 _libName = osxName;
                 return;
             }
 
-            if (platform == i.FolderKind.Linux)
+            if (platform == PlatformKind.Linux)
             {
                 _libName = linuxName;
                 return;

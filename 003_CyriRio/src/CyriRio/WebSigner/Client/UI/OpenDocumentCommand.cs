@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using CyriRio.WebSigner.Client.Types;
 using PlatformSupport;
-using i;
 
 namespace CyriRio.WebSigner.Client.UI
 {
@@ -51,19 +50,19 @@ namespace CyriRio.WebSigner.Client.UI
 
             switch (openResult)
             {
-                case FolderKind.OK:
+                case PlatformKind.OK:
                 {
                     ClientUtil.OpenUrlInBrowserInNewWindow(url);
                 }
                 break;
 
-                case FolderKind.NoBrowser:
+                case PlatformKind.NoBrowser:
                 {
                     App.MsgBoxShow(Properties.Resources.OpenDocumentNoBrowserFound, url);
                 }
                 break;
 
-                case FolderKind.Error:
+                case PlatformKind.Error:
                 {
                     App.MsgBoxShow(Properties.Resources.OpenDocumentError, url);
                 }

@@ -65,7 +65,7 @@ namespace Encryption
 				.Select(i => Convert.ToByte(hexText.Substring(i, 2), 16))
 				.ToArray();
 			byte[] salt = iv;
-			return DecryptAes(Convert.FromBase64String(encryptedData), passPhrase, parameters[0].Trim(), iv, salt, null, 0, null);
+			return Decrypt(Convert.FromBase64String(encryptedData), passPhrase, parameters[0].Trim(), iv, salt, null, 0, null);
 		}
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace Encryption
 		/// <param name="passwordIterations">Iterations of the key derivation.</param>
 		/// <param name="hashAlgorithm">Hash algorithm to be used.</param>
 		/// <returns>Decrypted binary data.</returns>
-		public byte[] DecryptAes(byte[] encrypted, string passPhrase, string encryptionAlgorithm, byte[] iv, byte[] saltValue, string keyDerivation = null, int passwordIterations = 0, string hashAlgorithm = null)
+		public byte[] Decrypt(byte[] encrypted, string passPhrase, string encryptionAlgorithm, byte[] iv, byte[] saltValue, string keyDerivation = null, int passwordIterations = 0, string hashAlgorithm = null)
 		{
 			string transformationName;
 			CipherMode mode;

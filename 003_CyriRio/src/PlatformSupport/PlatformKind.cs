@@ -1,9 +1,9 @@
-namespace i
+namespace PlatformSupport
 {
     /// <summary>
     /// The desktop platforms the client runs on, and the outcomes of handing a URL to a browser.
     /// </summary>
-    internal enum FolderKind
+    internal enum PlatformKind
     {
         Windows,
         Mac,

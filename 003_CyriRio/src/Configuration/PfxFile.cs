@@ -1,4 +1,4 @@
-namespace Certificates2
+namespace Configuration
 {
     using System.Runtime.Serialization;
     

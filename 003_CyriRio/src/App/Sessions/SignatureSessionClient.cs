@@ -1,6 +1,5 @@
-namespace App.Caching
+namespace App.Sessions
 {
-    using App.Sessions;
     using CyriRio.WebSigner;
     using CyriRio.WebSigner.Client.Properties;
     using System;
