@@ -200,7 +200,7 @@ namespace CyriRio.WebSigner.Client
                 var file = new FileInfo(path);
                 // The readability checks persist the file to settings as a side effect. Only the
                 // visible list is updated here.
-                if (await this.IsFileReadable(file))
+                if (await this.TryRegisterFile(file))
                 {
                     this.Files.Add(path);
                     this.HasChanges = true;
@@ -208,7 +208,7 @@ namespace CyriRio.WebSigner.Client
             }
         }
 
-        private async Task<bool> IsFileReadable(FileInfo fileInfo)
+        private async Task<bool> TryRegisterFile(FileInfo fileInfo)
         {
             // Dispatch uses the lower-cased extension. An extension not listed here is rejected
             // without showing any message.
@@ -216,18 +216,18 @@ namespace CyriRio.WebSigner.Client
             {
                 case @".cer":
                 case @".cert":
-                    return await this.IsCertificateFileReadable(fileInfo);
+                    return await this.TryRegisterCertificateFile(fileInfo);
 
                 case @".pfx":
                 case @".p12":
-                    return await this.IsPfxFileReadable(fileInfo);
+                    return await this.TryRegisterPfxFile(fileInfo);
 
                 default:
                     return false;
             }
         }
 
-        private async Task<bool> IsCertificateFileReadable(FileInfo fileInfo)
+        private async Task<bool> TryRegisterCertificateFile(FileInfo fileInfo)
         {
             var keyStoreCertificate = KeyStoreCertificate.Open(fileInfo);
             if (keyStoreCertificate == null)
@@ -242,14 +242,14 @@ namespace CyriRio.WebSigner.Client
             }
 
             var settings = ClientSettings.GetInstance();
-            // Despite its name, this check also records the file in PemFiles, so it must only run
-            // once a duplicate has been ruled out.
+            // Records the file in PemFiles, so it must only run once a duplicate has been ruled
+            // out.
             settings.PemFiles = settings.PemFiles.Concat(new[] { fileInfo.FullName }).ToArray();
             this.LastAddedCertificateThumbprint = keyStoreCertificate.Certificate.Thumbprint;
             return true;
         }
 
-        private async Task<bool> IsPfxFileReadable(FileInfo fileInfo)
+        private async Task<bool> TryRegisterPfxFile(FileInfo fileInfo)
         {
             X509Certificate2 certificate = null;
             var passwordRequired = false;
@@ -424,15 +424,15 @@ namespace CyriRio.WebSigner.Client
 
         internal async Task SelectPkcs11LibraryAsync()
         {
-            // Each platform library name becomes a wildcard pattern, joined by ';' for the file
-            // dialog filter. For example, names "a.dll" and "b.dll" become "*a.dll;*b.dll".
-            var patterns = string.Join(';', Pkcs11LibraryName.GetPlatformLibraryNames().Select(f => '*' + f));
+            // Each platform library ending becomes a wildcard pattern, joined by ';' for the file
+            // dialog filter. For example, endings ".dylib" and ".so" become "*.dylib;*.so".
+            var patterns = string.Join(';', Pkcs11LibraryName.GetPlatformLibraryExtensions().Select(f => '*' + f));
             var fileName = await this.openFileDialogFunc(Resources.SelectPkcs11, string.Concat(new[] { Resources.Pkcs11Files, " (", patterns, ")|", patterns }));
             if (fileName != null)
             {
                 // The chosen file is validated by the locator before anything is stored. On
                 // failure the locator's own error text is shown.
-                if (!Pkcs11LibraryLocator.TryCreate(new Pkcs11LibraryName(new FileInfo(fileName)), out var pkcs11Libray, out var error))
+                if (!Pkcs11LibraryLocator.TryCreate(new Pkcs11LibraryName(new FileInfo(fileName)), out var pkcs11Library, out var error))
                 {
                     await this.showErrorMessageBoxFunc(error.Message);
                     return;
@@ -440,15 +440,15 @@ namespace CyriRio.WebSigner.Client
 
                 // Duplicates are judged on the normalised library name from GetLibName, not on the
                 // raw path the user picked.
-                if (this.Pkcs11Libraries.Any(l => string.Equals(l, pkcs11Libray.GetLibName(), StringComparison.InvariantCultureIgnoreCase)))
+                if (this.Pkcs11Libraries.Any(l => string.Equals(l, pkcs11Library.GetLibName(), StringComparison.InvariantCultureIgnoreCase)))
                 {
                     await this.showErrorMessageBoxFunc(Resources.Pkcs11Exists);
                     return;
                 }
 
                 var settings = ClientSettings.GetInstance();
-                settings.Pkcs11Libraries = settings.Pkcs11Libraries.Concat(new[] { pkcs11Libray.GetLibName() }).ToArray();
-                this.Pkcs11Libraries.Add(pkcs11Libray.GetLibName());
+                settings.Pkcs11Libraries = settings.Pkcs11Libraries.Concat(new[] { pkcs11Library.GetLibName() }).ToArray();
+                this.Pkcs11Libraries.Add(pkcs11Library.GetLibName());
                 this.HasChanges = true;
             }
         }

@@ -21,13 +21,13 @@ namespace CyriRio.WebSigner.Client
 	/// <summary>
 	/// client view model
 	/// </summary>
-	public partial class ClientViewModel : ViewModelBase
+	public class ClientViewModel : ViewModelBase
 	{
 		// private fields
 
 		private readonly ConcurrencyObservableCollection<SignatureRequestItem> _signatureRequests;
 		private readonly ConcurrencyObservableCollection<CertificateItem> _certificates;
-		private readonly ServerConfig _sessionInfo;
+		private readonly ServerConfig _serverConfig;
 		private ISignatureSessionClient _service;
 
 		private Task<SignatureRequestItem[]> _connectingTask = null;
@@ -76,7 +76,7 @@ namespace CyriRio.WebSigner.Client
 
 			this.ShowStatusMessage(Properties.Resources.WaitConnection, true);
 
-			_sessionInfo = ServerConfig.Load(serverAppRootUri);
+			_serverConfig = ServerConfig.Load(serverAppRootUri);
 			// The connection starts while the view is still being built; WaitForConnectingResult
 			// is where its requests are added to the collection.
 			_connectingTask = this.ConnectToSession(serverAppRootUri, sessionId);
@@ -130,16 +130,16 @@ namespace CyriRio.WebSigner.Client
 			private set => _connectionStatusIsValid = value;
 		}
 
-		private string _certErrrorText;
+		private string _certificateErrorText;
 		/// <summary>
 		/// gets the certificate error
 		/// </summary>
 		public string CertificateErrorText
 		{
-			get => _certErrrorText;
+			get => _certificateErrorText;
 			private set
 			{
-				_certErrrorText = value;
+				_certificateErrorText = value;
 				this.OnPropertyChanged(nameof(this.CertificateErrorText));
 			}
 		}
@@ -158,7 +158,7 @@ namespace CyriRio.WebSigner.Client
 		/// </summary>
 		public byte[] Logo
 		{
-			get => _sessionInfo?.Logo ?? ReadBytes("/Content/Images/logo.png");
+			get => _serverConfig?.Logo ?? ReadBytes("/Content/Images/logo.png");
 		}
 
 		/// <summary>
@@ -206,7 +206,7 @@ namespace CyriRio.WebSigner.Client
 			// store function to get access to GUI thread
 			_dispatcherInvokeFunc = dispatcherInvokeFunc;
 
-			// create cancel command that works in GUI thread
+			// the sign command closes the window through the GUI thread
 			this.Sign.SetPendingAction(() => dispatcherInvokeFunc(closeWindowAction));
 
 			_showPasswordDialogFunc = showPasswordDialogFunc;
@@ -353,7 +353,7 @@ namespace CyriRio.WebSigner.Client
 
 					response = new SignatureSessionResponse(this.ActiveSessionId, SelectedCertificate.Certificate, signatures);
 					// remember certificate for next sessions
-					_sessionInfo.LastSelectedCertificateThumbprint = this.SelectedCertificate.GetIdentityKey();
+					_serverConfig.LastSelectedCertificateThumbprint = this.SelectedCertificate.GetIdentityKey();
 				}
 			}
 			catch (UserFriendlyCryptographicException ufcex)
@@ -435,7 +435,7 @@ namespace CyriRio.WebSigner.Client
 		/// <summary>
 		/// tests whether arguments contain at least two items
 		/// </summary>
-		internal static bool HasTwoItems(object[] args)
+		internal static bool HasTwoItems(string[] args)
 		{
 			return args != null && args.Length >= 2;
 		}
@@ -443,9 +443,9 @@ namespace CyriRio.WebSigner.Client
 		/// <summary>
 		/// gets uri from first argument
 		/// </summary>
-		internal static Uri ToUri(object[] args)
+		internal static Uri ToUri(string[] args)
 		{
-			return HasTwoItems(args) ? new Uri((string)args[0]) : null;
+			return HasTwoItems(args) ? new Uri(args[0]) : null;
 		}
 
 		/// <summary>
@@ -503,7 +503,7 @@ namespace CyriRio.WebSigner.Client
 				// The certificate remembered from the last session wins; otherwise a single
 				// certificate is picked, and with several the placeholder forces the user to
 				// choose.
-				this.SelectedCertificate = allCerts.FirstOrDefault(ValidateWhetherCertificateIsSelected);
+				this.SelectedCertificate = allCerts.FirstOrDefault(IsLastSelectedCertificate);
 				// test if no current certificate is selected
 				if (this.SelectedCertificate == null)
 				{
@@ -529,14 +529,14 @@ namespace CyriRio.WebSigner.Client
 		/// </summary>
 		private void UpdateLogo()
 		{
-			var oldLogo = _sessionInfo.Logo;
+			var oldLogo = _serverConfig.Logo;
 			if (!_session.UseCachedCustomLogo)
 			{
-				_sessionInfo.Logo = _session.LogoBitmap;
+				_serverConfig.Logo = _session.LogoBitmap;
 			}
 			// The comparison is by reference, so the change event fires only when a different
 			// array is assigned.
-			if (oldLogo != _sessionInfo.Logo)
+			if (oldLogo != _serverConfig.Logo)
 			{
 				this.OnPropertyChanged(nameof(this.Logo));
 			}
@@ -725,7 +725,7 @@ namespace CyriRio.WebSigner.Client
 				{
 					// connect to server and get list of documents to be signed
 					_session = await _service.ConnectToSession(new SignatureSessionConnection(sessionId,
-						certs.Select(c => c.Certificate).ToArray(), _sessionInfo.Logo));
+						certs.Select(c => c.Certificate).ToArray(), _serverConfig.Logo));
 					Console.WriteLine(Properties.Resources.ConnectedToSession);
 					this.OnPropertyChanged(nameof(this.ApplicationName));
 					this.UpdateLogo();
@@ -777,13 +777,13 @@ namespace CyriRio.WebSigner.Client
 		}
 
 		/// <summary>
-		/// validates whether certificate is selected
+		/// tests whether the certificate was selected last time
 		/// </summary>
 		/// <param name="c"></param>
 		/// <returns>true when certificate was selected last time</returns>
-		private bool ValidateWhetherCertificateIsSelected(CertificateItem c)
+		private bool IsLastSelectedCertificate(CertificateItem c)
 		{
-			return c.GetIdentityKey() == _sessionInfo.LastSelectedCertificateThumbprint;
+			return c.GetIdentityKey() == _serverConfig.LastSelectedCertificateThumbprint;
 		}
 
 		/// <summary>

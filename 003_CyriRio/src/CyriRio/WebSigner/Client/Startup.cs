@@ -30,14 +30,14 @@ namespace CyriRio.WebSigner.Client
             sessionId = args[0];
 
 
-            var culure = args[1];
+            var culture = args[1];
             // An unknown culture name is printed and skipped, leaving the default culture in
             // place; the session still starts.
             try
             {
-                var culureInfo= CultureInfo.GetCultureInfo(culure);
-                CultureInfo.DefaultThreadCurrentCulture = culureInfo;
-                CultureInfo.DefaultThreadCurrentUICulture = culureInfo;
+                var cultureInfo = CultureInfo.GetCultureInfo(culture);
+                CultureInfo.DefaultThreadCurrentCulture = cultureInfo;
+                CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
             }
             catch (System.Globalization.CultureNotFoundException ex)
             {
@@ -52,12 +52,12 @@ namespace CyriRio.WebSigner.Client
         /// Looked up by name at runtime; GetType with true throws if the type is absent from the
         /// Program assembly.
         /// </summary>
-        private static void Run(object serverAppRootUri, object sessionId)
+        private static void Run(Uri serverAppRootUri, string sessionId)
         {
             var browserClient = typeof(Program).Assembly.GetType("CyriRio.WebSigner.Client.Windows.BrowserClient", true);
             var startMethod = browserClient.GetMethod("Run", new[] { typeof(Uri), typeof(string) });
             Console.WriteLine("Run ");
-            startMethod.Invoke(null, new[] { serverAppRootUri, sessionId });
+            startMethod.Invoke(null, new object[] { serverAppRootUri, sessionId });
         }
     }
 }

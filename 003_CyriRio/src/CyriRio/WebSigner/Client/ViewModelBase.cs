@@ -19,10 +19,10 @@ namespace CyriRio.WebSigner.Client
         protected ViewModelBase()
         {
             waitingInfo = new WaitingInfo();
-            ((INotifyPropertyChanged)waitingInfo).PropertyChanged += vm_OnPropertyChanged;
+            ((INotifyPropertyChanged)waitingInfo).PropertyChanged += WaitingInfo_PropertyChanged;
         }
 
-        private void vm_OnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void WaitingInfo_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(nameof(WaitingInfo));
         }
@@ -54,9 +54,9 @@ namespace CyriRio.WebSigner.Client
         {
             private readonly ViewModelBase vm;
 
-            public ConcurrencyObservableCollection(ViewModelBase vieModel)
+            public ConcurrencyObservableCollection(ViewModelBase viewModel)
             {
-                vm = vieModel;
+                vm = viewModel;
             }
 
             protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)

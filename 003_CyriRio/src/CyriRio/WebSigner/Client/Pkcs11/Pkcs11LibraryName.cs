@@ -59,7 +59,7 @@ namespace CyriRio.WebSigner.Client.Pkcs11
         /// Returns the endings of this platform's library file names, which the file dialog's
         /// filter prefixes with '*'. Throws on any platform other than Windows, OSX or Linux.
         /// </summary>
-        internal static string[] GetPlatformLibraryNames()
+        internal static string[] GetPlatformLibraryExtensions()
         {
             PlatformKind platform = GetCurrentPlatform();
 

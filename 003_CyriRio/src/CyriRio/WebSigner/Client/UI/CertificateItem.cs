@@ -25,7 +25,7 @@ namespace CyriRio.WebSigner.Client.UI
         private readonly string _issuer;
         private readonly DateTime? _validTo;
         private bool _canUse;
-        private readonly string _privateKeyProvider;
+        private readonly string _keyStoreDescription;
 
         private string _invalidCertificateMessage;
         private PropertyChangedEventHandler _propertyChanged;
@@ -39,7 +39,7 @@ namespace CyriRio.WebSigner.Client.UI
             _cert = certificate.Certificate;
 
             // private key provider
-            _privateKeyProvider = certificate.PrivateKeyProvider.PrivateKeyStoreDescription;
+            _keyStoreDescription = certificate.PrivateKeyProvider.PrivateKeyStoreDescription;
 
             // private key
             try
@@ -52,15 +52,8 @@ namespace CyriRio.WebSigner.Client.UI
             }
             catch (Exception ex)
             {
-                // error message
-                switch (ex.Message)
-                {
-                    default:
-                    {
-                        // invalid certificate
-                        MarkInvalid(ex.Message);
-                    } break;
-                }
+                // invalid certificate
+                MarkInvalid(ex.Message);
             }
 
             // name, issuer, validTo
@@ -116,7 +109,7 @@ namespace CyriRio.WebSigner.Client.UI
 
         internal string GetKeyStoreDescription()
         {
-            return _privateKeyProvider;
+            return _keyStoreDescription;
         }
 
         internal string InvalidCertificateMessage

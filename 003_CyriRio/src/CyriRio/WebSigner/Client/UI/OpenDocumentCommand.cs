@@ -76,7 +76,7 @@ namespace CyriRio.WebSigner.Client.UI
         {
             // The format's placeholder 0 takes the base URL text and placeholder 1 takes the
             // request id.
-            var openPageUrl = string.Format(
+            return string.Format(
                 Constants.SignatureOpenPageUrl,
                     // url
                     _baseDownloadUrl.ToString(),
@@ -84,8 +84,6 @@ namespace CyriRio.WebSigner.Client.UI
                     // id
                     _signatureRequestItem.SignatureRequest.Id
             );
-
-            return openPageUrl;
         }
     }
 }

@@ -9,10 +9,9 @@ namespace CyriRio.WebSigner.Client.UI
 
         private readonly AddCertificateViewModel _viewModel;
         /// <summary>
-        /// Despite its name this is true while a scan is running, so CanExecute returns its
-        /// inverse.
+        /// True while a scan is running, so CanExecute returns its inverse.
         /// </summary>
-        private bool _canExecute;
+        private bool _isScanning;
 
         private EventHandler _canExecuteChanged;
 
@@ -27,7 +26,7 @@ namespace CyriRio.WebSigner.Client.UI
 
         public bool CanExecute(object parameter)
         {
-            return !_canExecute;
+            return !_isScanning;
         }
 
         /// <summary>
@@ -37,12 +36,12 @@ namespace CyriRio.WebSigner.Client.UI
         public async void Execute(object parameter)
         {
             // Disables the command before awaiting so a second click cannot start a parallel scan.
-            _canExecute = true;
+            _isScanning = true;
             RaiseCanExecuteChanged();
 
             await _viewModel.ScanPkcs11LibrariesAsync();
 
-            _canExecute = false;
+            _isScanning = false;
             RaiseCanExecuteChanged();
         }
 

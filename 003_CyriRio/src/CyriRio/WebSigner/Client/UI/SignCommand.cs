@@ -6,7 +6,7 @@ namespace CyriRio.WebSigner.Client.UI
     public class SignCommand : ICommand
     {
         private readonly ClientViewModel _viewModel;
-        private Action _dispatcherInvokeFunc;
+        private Action _pendingAction;
 
         private bool _isStarted;
 
@@ -18,7 +18,7 @@ namespace CyriRio.WebSigner.Client.UI
         public bool CanExecute(object parameter)
         {
             // The command stays disabled until SetPendingAction has supplied a follow-up action.
-            return this._viewModel.CanSign && this._dispatcherInvokeFunc != null && !this._isStarted;
+            return this._viewModel.CanSign && this._pendingAction != null && !this._isStarted;
         }
 
         /// <summary>
@@ -47,12 +47,12 @@ namespace CyriRio.WebSigner.Client.UI
 
         internal Action GetPendingAction()
         {
-            return this._dispatcherInvokeFunc;
+            return this._pendingAction;
         }
 
         internal void SetPendingAction(Action value)
         {
-            this._dispatcherInvokeFunc = value;
+            this._pendingAction = value;
             this.NotifyCanExecuteChanged();
         }
 

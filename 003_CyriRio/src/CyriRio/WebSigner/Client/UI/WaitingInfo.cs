@@ -151,7 +151,7 @@ namespace Keys
             // SetPassword, and signing before that fails.
             if (!this.module.PrivateKeyPasswordRequired)
             {
-                this.cspRsa = (RSA)this.module.GetPrivateKey(null);
+                this.cspRsa = this.module.GetPrivateKey(null);
             }
         }
 
@@ -185,7 +185,7 @@ namespace Keys
             {
                 throw new InvalidOperationException();
             }
-            this.cspRsa = (RSA)this.module.GetPrivateKey(password);
+            this.cspRsa = this.module.GetPrivateKey(password);
         }
     }
 }
