@@ -32,18 +32,18 @@ namespace CyriRio.WebSigner.Client.Runtime
 
             return WebProxyHelper.DoHttpRequest(() =>
             {
-                WebClient httpClient = new WebClient();
+                WebClient webClient = new WebClient();
                 try
                 {
-                    httpClient.DownloadFile(serverDownloadFileUri, targetTmpFile.FullName);
+                    webClient.DownloadFile(serverDownloadFileUri, targetTmpFile.FullName);
                     targetTmpFile.Refresh();
                 }
                 catch
                 {
-                    httpClient.Dispose();
+                    webClient.Dispose();
                     throw;
                 }
-                return httpClient;
+                return webClient;
             }, serverDownloadFileUri);
         }
 

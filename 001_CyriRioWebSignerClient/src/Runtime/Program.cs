@@ -101,7 +101,7 @@ namespace CyriRio.WebSigner.Client.Runtime
 
         private static void ConfigureTls()
         {
-            if (System.Net.ServicePointManager.SecurityProtocol == 0)
+            if (System.Net.ServicePointManager.SecurityProtocol == System.Net.SecurityProtocolType.SystemDefault)
             {
                 return;
             }

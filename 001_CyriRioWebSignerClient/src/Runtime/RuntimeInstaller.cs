@@ -36,15 +36,15 @@ namespace CyriRio.WebSigner.Client.Runtime
         ///<exception cref="WebException">Web download exception.</exception>
         private FileInfo DownloadFile(Uri serverDownloadFileUri)
         {
-            DirectoryInfo userDir = new DirectoryInfo(
+            DirectoryInfo downloadsDirectory = new DirectoryInfo(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")
             );
-            if (!userDir.Exists)
+            if (!downloadsDirectory.Exists)
             {
-                userDir.Create();
+                downloadsDirectory.Create();
             }
             FileInfo tmpFile = new FileInfo(
-                Path.Combine(userDir.FullName, "~installer.tmp")
+                Path.Combine(downloadsDirectory.FullName, "~installer.tmp")
             );
             using (WebClient client = ModuleLoader.DownloadFile(serverDownloadFileUri, tmpFile))
             {
@@ -57,7 +57,7 @@ namespace CyriRio.WebSigner.Client.Runtime
                     string fileName = Path.GetFileName(headerValue.FileName);
                     if (!string.IsNullOrWhiteSpace(fileName))
                     {
-                        FileInfo targetFile = new FileInfo(Path.Combine(userDir.FullName, fileName));
+                        FileInfo targetFile = new FileInfo(Path.Combine(downloadsDirectory.FullName, fileName));
                         if (targetFile.Exists)
                         {
                             targetFile.Delete();

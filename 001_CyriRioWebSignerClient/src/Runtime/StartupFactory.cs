@@ -6,8 +6,7 @@ namespace CyriRio.WebSigner.Client.Runtime
     {
         public static StartupBase CreateStartup(StartArgs startArgs)
         {
-            int protocolVersion = startArgs.ProtocolVersion;
-            switch (protocolVersion)
+            switch (startArgs.ProtocolVersion)
             {
                 case 0:
                 case 1:

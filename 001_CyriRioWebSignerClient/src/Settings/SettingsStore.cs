@@ -14,8 +14,8 @@ namespace CyriRio.WebSigner.Client.Settings
                 using (FileStream stream = File.OpenWrite(filePath))
                 {
                     stream.SetLength(0);
-                    DataContractJsonSerializer dataContract = new DataContractJsonSerializer(typeof(TSettings));
-                    dataContract.WriteObject(stream, settings);
+                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TSettings));
+                    serializer.WriteObject(stream, settings);
                 }
             }
             catch (Exception ex)
@@ -38,9 +38,9 @@ namespace CyriRio.WebSigner.Client.Settings
                 {
                     using (FileStream stream = File.OpenRead(filePath))
                     {
-                        DataContractJsonSerializer dataContract = new DataContractJsonSerializer(typeof(TSettings));
+                        DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TSettings));
                         deserializeInProgress = true;
-                        return (TSettings)dataContract.ReadObject(stream);
+                        return (TSettings)serializer.ReadObject(stream);
                     }
                 }
                 catch (Exception ex)

@@ -20,13 +20,13 @@ namespace CyriRio.WebSigner.Client.WebProxy
         public static WebProxySettings LoadFromFile(string proxyAddress)
         {
             bool deserializeInProgress = false;
-            WebProxySettings[] bindings = SettingsStore
+            WebProxySettings[] allSettings = SettingsStore
                 .ReadSettingsFile<WebProxySettings[]>(GetFilePath(), ref deserializeInProgress);
-            if (bindings == null)
+            if (allSettings == null)
             {
                 return null;
             }
-            return bindings
+            return allSettings
                 .FirstOrDefault(p => p.Address?.Equals(proxyAddress, StringComparison.OrdinalIgnoreCase) ?? false);
         }
 

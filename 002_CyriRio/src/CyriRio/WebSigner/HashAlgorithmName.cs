@@ -14,8 +14,8 @@ namespace CyriRio.WebSigner
 		private readonly System.Security.Cryptography.HashAlgorithmName _netCoreHashAlgorithmName;
 
 		/// <summary>
-		/// Null only for a default-constructed struct, since every shown constructor path assigns
-		/// it; the members below treat null as a valid state.
+		/// Null only for a default-constructed struct, since the constructor assigns it; the
+		/// members below treat null as a valid state.
 		/// </summary>
 		private readonly string _name;
 		

@@ -11,7 +11,7 @@ namespace CyriRio.WebSigner
     public class SignatureSessionResponse : SignatureSessionBase
     {
         private string _ErrorMessage;
-        private SignatureResponse[] _SignatureRespones;
+        private SignatureResponse[] _SignatureResponses;
         private X509Certificate2 _Certificate;
 
         public SignatureSessionResponse(string sessionId, X509Certificate2 certificate, SignatureResponse[] signatureResponses)
@@ -54,12 +54,12 @@ namespace CyriRio.WebSigner
         {
             get
             {
-                return _SignatureRespones;
+                return _SignatureResponses;
             }
 
             private set
             {
-                _SignatureRespones = value;
+                _SignatureResponses = value;
             }
         }
 
