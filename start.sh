@@ -11,8 +11,8 @@ root="$(cd "$(dirname "$0")" && pwd)"
 out="$root/out"
 rid="$(dotnet --info | sed -n 's/^ *RID: *//p' | head -n 1)"
 
-dotnet publish "$root/001_CyriRioWebSignerClient/CyriRioWebSignerClient.csproj" -o "$out/runtime" -nologo -v q
-dotnet publish "$root/003_CyriRio/CyriRio.WebSigner.Client.csproj" -r "$rid" --self-contained false \
+dotnet publish "$root/CyriRio.WebSigner.Client.Runtime/CyriRio.WebSigner.Client.Runtime.csproj" -o "$out/runtime" -nologo -v q
+dotnet publish "$root/CyriRio.WebSigner.Client/CyriRio.WebSigner.Client.csproj" -r "$rid" --self-contained false \
   -o "$out/runtime/netcoreapp2.0/2.0.0.0" -nologo -v q
 export PATH="$root/stubs/bin:$PATH"
 

@@ -25,7 +25,7 @@ using WebHash = CyriRio.WebSigner.HashAlgorithmName;
 
 namespace CyriRio.WebSigner.Tests
 {
-    // Issue 5: certificate sources, the selection and the settings, through the dialog and window view models.
+    // Certificate sources, the selection and the settings, through the dialog and window view models.
     public class CertificateSourceTests
     {
         private static readonly X509Certificate2 Sha1OnlyCertificate = NewCert("sha1only");
