@@ -264,7 +264,7 @@ namespace SessionServer
             string method = match.Success ? match.Groups[1].Value : null;
             switch (method)
             {
-                case "ConnectToSession":
+                case ControllerPaths.CONNECT_TO_SESSION_PATH:
                 {
                     var connection = Read<SignatureSessionConnection>(context);
                     if (!IsOpen(context, method, connection.SessionId)) return;
@@ -280,7 +280,7 @@ namespace SessionServer
                     Send(context, body);
                     return;
                 }
-                case "GetContents":
+                case ControllerPaths.GET_CONTENTS_PATH:
                 {
                     var response = Read<SignatureSessionResponse>(context);
                     if (!IsOpen(context, method, response.SessionId)) return;
@@ -294,7 +294,7 @@ namespace SessionServer
                     Send(context, body);
                     return;
                 }
-                case "EndSession":
+                case ControllerPaths.END_SESSION_PATH:
                 {
                     var response = Read<SignatureSessionResponse>(context);
                     if (!IsOpen(context, method, response.SessionId)) return;
@@ -306,7 +306,7 @@ namespace SessionServer
                     Send(context, Serialize(true));
                     return;
                 }
-                case "CancelSession":
+                case ControllerPaths.CANCEL_SESSION_PATH:
                 {
                     string sessionId = Read<string>(context);
                     if (sessionId != _sessionId) { NotFound(context, method, sessionId); return; }
@@ -321,7 +321,7 @@ namespace SessionServer
                     Send(context, Serialize(alive));
                     return;
                 }
-                case "GetInvalidCertificates":
+                case ControllerPaths.GET_INVALID_CERTIFICATES:
                 {
                     var certificates = Read<SignatureSessionCertificates>(context);
                     var invalid = CheckCertificates(certificates.Certificates);
